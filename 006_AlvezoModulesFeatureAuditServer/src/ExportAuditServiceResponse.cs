@@ -1,0 +1,7 @@
+using System.Text.Json.Serialization;
+
+namespace Alvezo.Modules.Feature.Audit.Server;
+
+public class ExportAuditServiceResponse
+{
+}

@@ -121,6 +121,10 @@ public class MqttMessageBus : IMessageBus
 
         public Task HandleMessage(MqttApplicationMessageReceivedEventArgs args)
         {
+            // Every subscription sees every message of the shared client; only those matching
+            // this subscription's topic filter reach its handler.
+            if (MqttTopicFilterComparer.Compare(args.ApplicationMessage.Topic, _topic) != MqttTopicFilterCompareResult.IsMatch)
+                return Task.CompletedTask;
             var sequence = args.ApplicationMessage.Payload;
             // Copies the possibly segmented payload into one array, and the checked cast throws
             // OverflowException above int.MaxValue bytes. For example, segments of 3 and 5 bytes

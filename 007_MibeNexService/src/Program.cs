@@ -7,19 +7,17 @@
  */
 using System.Threading.Tasks;
 using Alvezo.Modules;
-using Alvezo.Modules.Enumerations;
 using Alvezo.Modules.Feature.Authentication;
 using Alvezo.Modules.Feature.Logging.Serilog;
 using Alvezo.Modules.Feature.MachineSettings;
 using Alvezo.Modules.Feature.Https;
 using Alvezo.Modules.Feature.MqttServer;
-using MibeNex.AuditServer;
-using MibeNex.ConfigStore;
-using MibeNex.Identity;
-using MibeNex.ResourceDiscovery;
+// using MibeNex.AuditServer; // joined by issue 6, audit server
+// using MibeNex.ConfigStore; // joined by issue 5, config store
+// using MibeNex.Identity; // joined by issue 3, identity
+// using MibeNex.ResourceDiscovery; // joined by issue 4, resource discovery
 using Alvezo.Modules.Feature.SystemService;
 using Alvezo.Shared.Modules.Interfaces;
-using Alvezo.Shared.Modules.Environment.Paths;
 using MibeNexService;
 using MibeNexService.Controllers;
 
@@ -39,10 +37,10 @@ public class Program
            .AddModule<FeatureJwtAuthentication>()
            .AddModule<FeatureSerilog>()
            .AddModule<MqttServerModule>()
-           .AddModule<ResourceDiscoveryModule>()
-           .AddModule<IdentityModule>()
-           .AddModule<ConfigStoreModule>()
-           .AddModule<AuditServerModule>()
+           // .AddModule<ResourceDiscoveryModule>() // joined by issue 4, resource discovery
+           // .AddModule<IdentityModule>() // joined by issue 3, identity
+           // .AddModule<ConfigStoreModule>() // joined by issue 5, config store
+           // .AddModule<AuditServerModule>() // joined by issue 6, audit server
            .RegisterServices(InfrastructureInitializer.RegisterServices)
            .RegisterServices(r =>
            {

@@ -31,20 +31,20 @@ public interface IRepo<TEntity, TKey> where TEntity : IEntity<TKey>
     bool Delete(TKey id);
     Task<bool> DeleteAsync(TKey id);
     /// <summary>
-    /// Predicates are expression trees, so a LINQ provider can translate them; include receives the
+    /// Predicates are expression trees, so a LINQ provider can translate them; includes receives the
     /// query and returns it with Include calls chained.
     /// </summary>
     Task<TEntity> GetAsync(
         TKey id,
         Expression<System.Func<TEntity, bool>>? predicate = null,
-        System.Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null);
+        System.Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null);
     Task<IEnumerable<TEntity>> GetByIdsAsync(
         IEnumerable<TKey> ids,
         Expression<System.Func<TEntity, bool>>? predicate = null,
-        System.Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null);
+        System.Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null);
     Task<IEnumerable<TEntity>> GetAllAsync(
         Expression<System.Func<TEntity, bool>>? predicate = null,
-        System.Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null,
+        System.Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null,
         System.Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>>? orderBy = null);
     /// <summary>
     /// Returns an unexecuted IQueryable for further composition; disableTracking defaults to true
@@ -52,7 +52,7 @@ public interface IRepo<TEntity, TKey> where TEntity : IEntity<TKey>
     /// </summary>
     IQueryable<TEntity> Query(
         Expression<System.Func<TEntity, bool>>? predicate = null,
-        System.Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null,
+        System.Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null,
         System.Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>>? orderBy = null,
         bool disableTracking = true,
         bool ignoreQueryFilters = false);

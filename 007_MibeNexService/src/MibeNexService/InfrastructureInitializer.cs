@@ -5,12 +5,11 @@
  * Requests that match no file or endpoint fall back to the UI's index page, so client-side routes
  * load the single-page app.
  */
-using MibeNex.AuditServer;
-using MibeNex.ConfigStore;
-using MibeNex.Identity.Core.Interfaces;
-using MibeNex.Identity.Core.Mappings;
-using MibeNex.Identity.Mappings;
-using MibeNex.ResourceDiscovery.Mappings;
+// using MibeNex.AuditServer; // joined by issue 6, audit server
+// using MibeNex.ConfigStore; // joined by issue 5, config store
+// using MibeNex.Identity.Core.Mappings; // joined by issue 3, identity
+// using MibeNex.Identity.Mappings; // joined by issue 3, identity
+// using MibeNex.ResourceDiscovery.Mappings; // joined by issue 4, resource discovery
 using MibeNex.Shared.Interfaces;
 using MibeNexService.Infrastructure.RateLimiter;
 using Alvezo.Modules;
@@ -21,8 +20,8 @@ using Alvezo.Modules.Feature.MqttServer;
 using Alvezo.Shared.Modules.Enumerations;
 using Alvezo.Shared.Modules.Interfaces;
 using Alvezo.Modules.Feature.SystemService;
-using MibeNex.Identity;
-using MibeNex.ResourceDiscovery;
+// using MibeNex.Identity; // joined by issue 3, identity
+// using MibeNex.ResourceDiscovery; // joined by issue 4, resource discovery
 using System.Diagnostics;
 using System.Reflection;
 using Microsoft.AspNetCore.Builder;
@@ -46,18 +45,18 @@ namespace MibeNexService
         {
             InitDatabase.RegisterServices(config.Services,config.Configuration);
 
-            // map Claim id to instance
-            config.Services.AddSingleton<IdentityMapper>(provider =>
-            {
-                // IdentityMapper is built by hand from the discovery service, which the container
-                // resolves on first use of the mapper.
-                var discoveryService = provider.GetRequiredService<IServerDiscovery>();
-                return new IdentityMapper(discoveryService);
-            });
+            // // map Claim id to instance (joined by issue 3, identity)
+            // config.Services.AddSingleton<IdentityMapper>(provider =>
+            // {
+                // // IdentityMapper is built by hand from the discovery service, which the container
+                // // resolves on first use of the mapper.
+                // var discoveryService = provider.GetRequiredService<IServerDiscovery>();
+                // return new IdentityMapper(discoveryService);
+            // });
 
-            config.Services.AddSingleton<TestDataMapper>();
-            config.Services.AddSingleton<PrefillDBOptionsMapper>();
-            config.Services.AddSingleton<ResourceDiscoveryMapper>();
+            // config.Services.AddSingleton<TestDataMapper>();
+            // config.Services.AddSingleton<PrefillDBOptionsMapper>();
+            // config.Services.AddSingleton<ResourceDiscoveryMapper>(); // joined by issue 4, resource discovery
 
             // Register local application IP rate limiter
             InitRateLimit.RegisterIPLimiter(config.Services, config.Configuration);

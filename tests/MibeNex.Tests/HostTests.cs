@@ -1,0 +1,72 @@
+/*
+ * The hub as Program starts it: schema and seed data, logging, API documentation, the UI
+ * placeholder, authentication of the API.
+ */
+using System.Net;
+using Microsoft.Data.Sqlite;
+
+namespace MibeNex.Tests;
+
+public sealed class HostTests : IClassFixture<HostTests.Hub>
+{
+    public sealed class Hub : IDisposable
+    {
+        public HubProcess Process { get; } = new();
+        public void Dispose() => Process.Dispose();
+    }
+
+    private readonly HubProcess _hub;
+
+    public HostTests(Hub hub) => _hub = hub.Process;
+
+    [Fact]
+    public void Start_migrates_the_whole_schema_with_the_predefined_tags_and_logs_through_serilog()
+    {
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(_hub.WorkingDirectory, "MibeNex.db")}");
+        connection.Open();
+        var tables = Query(connection, "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE '\\_\\_%' ESCAPE '\\' AND name <> 'sqlite_sequence'");
+        Assert.Equal(25, tables.Count);
+        Assert.Contains("UserEntity", tables);
+        Assert.Contains("GenericResourceEntity", tables);
+        Assert.Contains("ConfigStoreEntity", tables);
+        Assert.Contains("MediaChannelEntity", tables);
+        var tags = Query(connection, "SELECT Name FROM TagEntity");
+        Assert.Equal(["device", "gcorewebapi", "ginsights", "mediachannel", "pluginloader", "service", "virtualresource"], tags.Order());
+        Assert.Matches(@"\[\d\d:\d\d:\d\d INF\] Now listening on", _hub.Output);
+    }
+
+    [Fact]
+    public async Task Swagger_documents_the_controllers()
+    {
+        Assert.Equal(HttpStatusCode.OK, (await _hub.Client.GetAsync("swagger")).StatusCode);
+        var document = await _hub.Client.GetStringAsync("swagger/v1/swagger.json");
+        Assert.Contains("/AlvezoHubInfo/applicationversion", document);
+    }
+
+    [Fact]
+    public async Task Ui_paths_without_extension_fall_back_to_the_index_page()
+    {
+        var page = await _hub.Client.GetAsync("users/5");
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        Assert.Contains("<title>Hub UI</title>", await page.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await _hub.Client.GetAsync("app.js")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Hub_version_needs_a_token()
+    {
+        var response = await _hub.Client.GetAsync("api/1.0/AlvezoHubInfo/applicationversion");
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    private static List<string> Query(SqliteConnection connection, string sql)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        using var reader = command.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read())
+            rows.Add(reader.GetString(0));
+        return rows;
+    }
+}

@@ -66,7 +66,7 @@ public sealed class HubProcess : IDisposable
         throw new TimeoutException("The hub did not start:\n" + Output);
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -162,11 +162,9 @@ public class ModuleBuilder
         // Routing comes before the rate limiter at EXTREMEARLY, so endpoint policies are seen.
         pipeline.Insert(PipelinePriority.EXTREMEARLY.Before(1), app => app.UseRouting());
         pipeline.Insert(PipelinePriority.VeryHigh, app => app.UseWebSockets());
-        pipeline.Insert(PipelinePriority.High, app =>
-        {
-            app.UseAuthentication();
-            app.UseAuthorization();
-        });
+        // Steps a module inserts at High come after authentication and before authorization.
+        pipeline.Insert(PipelinePriority.High, app => app.UseAuthentication());
+        pipeline.Insert(PipelinePriority.Normal, app => app.UseAuthorization());
         pipeline.Insert(PipelinePriority.Low, app =>
         {
             app.UseSwagger();

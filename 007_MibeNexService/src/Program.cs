@@ -14,7 +14,7 @@ using Alvezo.Modules.Feature.Https;
 using Alvezo.Modules.Feature.MqttServer;
 // using MibeNex.AuditServer; // joined by issue 6, audit server
 // using MibeNex.ConfigStore; // joined by issue 5, config store
-// using MibeNex.Identity; // joined by issue 3, identity
+using MibeNex.Identity;
 // using MibeNex.ResourceDiscovery; // joined by issue 4, resource discovery
 using Alvezo.Modules.Feature.SystemService;
 using Alvezo.Shared.Modules.Interfaces;
@@ -38,7 +38,7 @@ public class Program
            .AddModule<FeatureSerilog>()
            .AddModule<MqttServerModule>()
            // .AddModule<ResourceDiscoveryModule>() // joined by issue 4, resource discovery
-           // .AddModule<IdentityModule>() // joined by issue 3, identity
+           .AddModule<IdentityModule>()
            // .AddModule<ConfigStoreModule>() // joined by issue 5, config store
            // .AddModule<AuditServerModule>() // joined by issue 6, audit server
            .RegisterServices(InfrastructureInitializer.RegisterServices)

@@ -30,7 +30,6 @@ using Microsoft.AspNetCore.Builder;
 using MibeNex.Identity.Core;
 using AllaDor.Identity.Core.Services;
 using AllaDor.Identity.Api.Interfaces;
-using AllaDor.Identity.Api.Hubs;
 using AllaDor.Identity.Interfaces;
 using MibeNex.Identity.Mappings;
 

@@ -6,25 +6,16 @@
  * database and inserts pipeline steps. Its prefill options come from GetPrefillDBOptions, which
  * parses the process command line.
  */
-using ApiServices;
 using FluentEmail.Core;
-using Alvezo.Config.Interface;
-using Alvezo.Config.Service;
-using Alvezo.Config.Service.Configuration;
-using Alvezo.MibeNex.Sdk.Attributes;
 using Alvezo.MibeNex.Sdk.Extensions;
 using Alvezo.MibeNex.Sdk.Interfaces;
 using Alvezo.MibeNex.Sdk.Models;
-using Alvezo.MibeNex.Sdk.Security;
 using Alvezo.Modules.Feature.Authentication;
-using Alvezo.Modules.Feature.Authentication.Configuration;
-using Alvezo.Modules.Feature.Authentication.Services;
 using Alvezo.Modules.Feature.SecureStorage;
 using Alvezo.Permission.Shared;
 using Alvezo.Permissions;
 using Alvezo.Shared.Modules.Enumerations;
 using Alvezo.Shared.Modules.Interfaces;
-using MibeNex.Identity.PermissionSets;
 using MibeNex.Identity.Api;
 using MibeNex.Identity.Api.Filters;
 using MibeNex.Identity.Api.Interfaces;
@@ -41,19 +32,15 @@ using TestData.Identity;
 using TestData.Identity.Interfaces;
 using TestData.Identity.Models;
 using TestData.Identity.Services;
-using TestData.Identity.Utilities;
-using TestData.Utilities;
 using CommandLine;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.Extensions.Options;
+using MibeNex.Identity.Api.Options;
 using Swashbuckle.AspNetCore.Annotations;
 using System.IO.Abstractions;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Swashbuckle.AspNetCore.SwaggerUI;
-using Alvezo.MibeNex.Sdk.Api.Interfaces;
-using Alvezo.MibeNex.Sdk.Api;
-using Alvezo.MibeNex.Sdk.Api.Services;
-using Alvezo.Shared.Modules.Access;
-using AllaDor.Identity.Api.Hubs;
 using AllaDor.Identity.Api.Interfaces;
 using AllaDor.Identity.Api.Services;
 using AllaDor.Identity.Interfaces;
@@ -141,6 +128,12 @@ public class IdentityServices
             options.InjectJavascript("/swagger-custom.js", "text/javascript");
         });
         s.RegisterRefreshTokenMiddleWare();
+        // External sign-in: each provider of the OAuthProviders section signs in with the cookie scheme.
+        var authentication = s.Services.AddAuthentication(o => o.DefaultSignInScheme = CookieAuthenticationDefaults.AuthenticationScheme);
+        foreach (var provider in s.Configuration.GetSection(OAuthProviderOptions.RootKey).Get<List<OAuthProviderOptions>>() ?? [])
+        {
+            OAuthProviderHelper.AddProvider(authentication, provider);
+        }
     }
 
     public static void ConfigureServices(IServiceConfiguration s)
@@ -184,6 +177,8 @@ public class IdentityServices
             app.UseCustomExceptionHandler();
         });
         s.RequestPipeline.UseCustomTokenRefresh(2);
+        // Requests signed in by an external provider's cookie are authenticated too.
+        s.RequestPipeline.Insert(PipelinePriority.High, app => app.UseCustomAuthentication());
     }
 
     /// <summary>

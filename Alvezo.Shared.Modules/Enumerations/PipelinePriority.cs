@@ -11,6 +11,7 @@ public readonly record struct PipelinePriority(int Value) : IComparable<Pipeline
     public static readonly PipelinePriority EXTREMEARLY = new(-3000);
     public static readonly PipelinePriority VeryHigh = new(-2000);
     public static readonly PipelinePriority High = new(-1000);
+    public static readonly PipelinePriority Normal = new(0);
     public static readonly PipelinePriority Low = new(1000);
     public static readonly PipelinePriority VERYLATE = new(3000);
 

@@ -22,7 +22,7 @@ public sealed class HostTests : IClassFixture<HostTests.Hub>
     [Fact]
     public void Start_migrates_the_whole_schema_with_the_predefined_tags_and_logs_through_serilog()
     {
-        using var connection = new SqliteConnection($"Data Source={Path.Combine(_hub.WorkingDirectory, "MibeNex.db")}");
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(_hub.DataDirectory, "MibeNex.db")}");
         connection.Open();
         var tables = Query(connection, "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE '\\_\\_%' ESCAPE '\\' AND name <> 'sqlite_sequence'");
         Assert.Equal(25, tables.Count);

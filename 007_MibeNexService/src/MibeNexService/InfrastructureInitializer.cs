@@ -7,8 +7,8 @@
  */
 // using MibeNex.AuditServer; // joined by issue 6, audit server
 // using MibeNex.ConfigStore; // joined by issue 5, config store
-// using MibeNex.Identity.Core.Mappings; // joined by issue 3, identity
-// using MibeNex.Identity.Mappings; // joined by issue 3, identity
+using MibeNex.Identity.Core.Mappings;
+using MibeNex.Identity.Mappings;
 // using MibeNex.ResourceDiscovery.Mappings; // joined by issue 4, resource discovery
 using MibeNex.Shared.Interfaces;
 using MibeNexService.Infrastructure.RateLimiter;
@@ -20,7 +20,7 @@ using Alvezo.Modules.Feature.MqttServer;
 using Alvezo.Shared.Modules.Enumerations;
 using Alvezo.Shared.Modules.Interfaces;
 using Alvezo.Modules.Feature.SystemService;
-// using MibeNex.Identity; // joined by issue 3, identity
+using MibeNex.Identity;
 // using MibeNex.ResourceDiscovery; // joined by issue 4, resource discovery
 using System.Diagnostics;
 using System.Reflection;
@@ -45,17 +45,17 @@ namespace MibeNexService
         {
             InitDatabase.RegisterServices(config.Services,config.Configuration);
 
-            // // map Claim id to instance (joined by issue 3, identity)
-            // config.Services.AddSingleton<IdentityMapper>(provider =>
-            // {
-                // // IdentityMapper is built by hand from the discovery service, which the container
-                // // resolves on first use of the mapper.
-                // var discoveryService = provider.GetRequiredService<IServerDiscovery>();
-                // return new IdentityMapper(discoveryService);
-            // });
+            // map Claim id to instance
+            config.Services.AddSingleton<IdentityMapper>(provider =>
+            {
+                // IdentityMapper is built by hand from the discovery service, which the container
+                // resolves on first use of the mapper.
+                var discoveryService = provider.GetRequiredService<IServerDiscovery>();
+                return new IdentityMapper(discoveryService);
+            });
 
-            // config.Services.AddSingleton<TestDataMapper>();
-            // config.Services.AddSingleton<PrefillDBOptionsMapper>();
+            config.Services.AddSingleton<TestDataMapper>();
+            config.Services.AddSingleton<PrefillDBOptionsMapper>();
             // config.Services.AddSingleton<ResourceDiscoveryMapper>(); // joined by issue 4, resource discovery
 
             // Register local application IP rate limiter

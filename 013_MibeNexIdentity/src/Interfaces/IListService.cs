@@ -45,7 +45,7 @@ namespace MibeNex.Identity.Interfaces
         /// run only when it is enumerated. disableTracking is true unless the caller passes false.
         /// </summary>
         public IQueryable<TEntity> Query(
-            Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>> includes,
+            Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null,
             bool disableTracking = true);
 
     }

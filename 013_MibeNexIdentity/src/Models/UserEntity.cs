@@ -35,6 +35,8 @@ public class UserEntity : Entity, IEntity<Guid>, IEntityWithLastModified
     [Required]
     public UserStatus Status { get; set; }
 
+    public int FailedAuthentications { get; set; }
+
     [Required]
     public DateTimeOffset CreatedOn { get; set; } = DateTimeOffset.Now;
 

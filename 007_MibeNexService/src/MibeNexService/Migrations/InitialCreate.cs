@@ -222,6 +222,7 @@ public partial class InitialCreate : Migration
                 Phone = table.Column<string>(type: "TEXT", nullable: false),
                 PasswordHash = table.Column<string>(type: "TEXT", nullable: false),
                 Status = table.Column<int>(type: "INTEGER", nullable: false),
+                FailedAuthentications = table.Column<int>(type: "INTEGER", nullable: false),
                 CreatedOn = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
                 LastModified = table.Column<DateTimeOffset>(type: "TEXT", nullable: false)
             },

@@ -12,7 +12,6 @@ using MibeNex.Identity.Models;
 using MibeNex.Identity.Services;
 using MibeNex.Shared.Interfaces;
 using Microsoft.Extensions.Logging;
-using MibeNex.Shared.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 

@@ -10,8 +10,6 @@
 using Asp.Versioning;
 using MibeNex.Identity.Api.Exceptions;
 using MibeNex.Identity.Api.Filters;
-using MibeNex.Identity.Api.Hosting;
-using MibeNex.Identity.Api.Security;
 using MibeNex.Identity.Api.Services;
 using MibeNex.Identity.Core.Models;
 using MibeNex.Identity.Interfaces;

@@ -8,17 +8,14 @@
  * entities leave as API models. The one exception is the batch permissions query, which returns
  * raw Guids.
  */
-using Alvezo.MibeNex.Sdk.Constants;
 using Alvezo.MibeNex.Sdk.Models;
 using Alvezo.Permissions;
 using MibeNex.Identity.Api.Filters;
 using MibeNex.Identity.Controllers;
 using MibeNex.Identity.Core.Mappings;
 using MibeNex.Identity.Core.Models;
-using MibeNex.Identity.Core.Utils;
 using MibeNex.Identity.Interfaces;
 using MibeNex.Identity.Models;
-using MibeNex.Shared.Constants;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
 

@@ -16,13 +16,13 @@ namespace MibeNex.Identity.Api.Services;
 public class CallerPermissionProfileService : ICallerPermissionProfileService
 {
     private readonly ILogger<CallerPermissionProfileService> logger;
-    private readonly Interfaces.ITokenService tokenService;
-    private readonly Interfaces.IRoleService roleService;
+    private readonly MibeNex.Identity.Interfaces.ITokenService tokenService;
+    private readonly MibeNex.Identity.Interfaces.IRoleService roleService;
 
     public CallerPermissionProfileService(
         ILogger<CallerPermissionProfileService> logger,
-        Interfaces.ITokenService tokenService,
-        Interfaces.IRoleService roleService)
+        MibeNex.Identity.Interfaces.ITokenService tokenService,
+        MibeNex.Identity.Interfaces.IRoleService roleService)
     {
         this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
@@ -43,7 +43,7 @@ public class CallerPermissionProfileService : ICallerPermissionProfileService
                 return PermissionProfile.EmptyPermissionProfile();
             }
 
-            var tokenInfo = tokenService.GetTokenInfo(accessToken, Interfaces.TokenType.Access);
+            var tokenInfo = tokenService.GetTokenInfo(accessToken, MibeNex.Identity.Interfaces.TokenType.Access);
 
             if (!tokenInfo.isValid)
             {

@@ -2,9 +2,7 @@
  * Sends one HTML e-mail per call through a newly created FluentEmail message. The send task is
  * returned unawaited, so delivery failures surface to the caller.
  */
-using Alvezo.Modules.Feature.Authentication.Services;
 
-using MibeNex.Identity.Core.Settings;
 using MibeNex.Identity.Interfaces;
 
 using Microsoft.Extensions.Logging;

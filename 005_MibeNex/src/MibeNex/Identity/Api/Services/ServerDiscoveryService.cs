@@ -5,7 +5,6 @@
  * scoped. Each missing piece (no listening address, no settings service, an empty setting) is
  * logged as an error and yields an empty string.
  */
-using Alvezo.Modules.Feature.Authentication.Services;
 
 using MibeNex.Identity.Core.Models;
 

@@ -115,9 +115,9 @@ public class TokenAuthenticationService : ITokenAuthenticationService
         }
 
         SecurityToken? token = null;
-        // ValidateToken fills token through the ref argument, and the claims below are read from
+        // ValidateToken fills token through the out argument, and the claims below are read from
         // the returned principal.
-        var principal = _tokenService.ValidateToken(refreshToken, TokenType.Refresh, ref token);
+        var principal = _tokenService.ValidateToken(refreshToken, TokenType.Refresh, out token);
 
         if (token is not JwtSecurityToken jwt)
         {
@@ -164,7 +164,7 @@ public class TokenAuthenticationService : ITokenAuthenticationService
     }
 
     /// <summary>
-    /// Issues a user-type token with no real user behind it: empty id, name "Service" and no roles.
+    /// Issues an access token with no real user behind it: empty id, name "Service" and no roles.
     /// The lease comes from the ServiceTokenLease setting, with the configured
     /// ServiceTokenLeaseTime passed to the lookup.
     /// </summary>
@@ -174,7 +174,7 @@ public class TokenAuthenticationService : ITokenAuthenticationService
             await _managementService.SystemSettingService.GetByIdAsync<int>("ServiceTokenLease",
                 _options.Value.ServiceTokenLeaseTime);
         var issuer = await _serverDiscovery.GetServerUri();
-        return _tokenService.GenerateToken(Guid.Empty, "Service", Array.Empty<Guid>(), serviceTokenLease, issuer, audience, TokenType.User);
+        return _tokenService.GenerateToken(Guid.Empty, "Service", Array.Empty<Guid>(), serviceTokenLease, issuer, audience, TokenType.Access);
     }
 
     /// <summary>
@@ -196,7 +196,7 @@ public class TokenAuthenticationService : ITokenAuthenticationService
 
         // The null-forgiving operator assumes Email is set. The display name is first and last
         // name joined by a space.
-        var access = _tokenService.GenerateToken(user.Id, user.Email!, roles, authTokenLeaseTime, issuer, audience, TokenType.User);
+        var access = _tokenService.GenerateToken(user.Id, user.Email!, roles, authTokenLeaseTime, issuer, audience, TokenType.Access);
         var refresh = _tokenService.GenerateToken(user.Id, user.Email!, roles, refreshTokenLeaseTime, issuer, audience, TokenType.Refresh);
         return new TokenResponse()
         {
@@ -217,9 +217,9 @@ public class TokenAuthenticationService : ITokenAuthenticationService
     public async Task<AuthUserInfo> UserInfoAsync(string token)
     {
         SecurityToken? securityToken = null;
-        // Only TokenType.User tokens are accepted here, and the user is then read fresh from the
-        // store.
-        var principal = _tokenService.ValidateToken(token, TokenType.User, ref securityToken);
+        // Only access tokens (TokenType.Access) are accepted here, and the user is then read
+        // fresh from the store.
+        var principal = _tokenService.ValidateToken(token, TokenType.Access, out securityToken);
         var nameIdClaim = principal.FindFirst(ClaimTypes.NameIdentifier);
         if (nameIdClaim is null)
         {
@@ -262,7 +262,7 @@ public class TokenAuthenticationService : ITokenAuthenticationService
         try
         {
             SecurityToken? token = null;
-            _tokenService.ValidateToken(refreshToken, TokenType.Refresh, ref token);
+            _tokenService.ValidateToken(refreshToken, TokenType.Refresh, out token);
             var jwt = token as JwtSecurityToken;
             if (jwt is null)
             {

@@ -63,16 +63,29 @@ public class GenericRepo<TEntity, TKey> : IRepo<TEntity, TKey> where TEntity : c
     }
 
     public async Task<TEntity> GetAsync(TKey id, Expression<Func<TEntity, bool>>? predicate = null, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null)
-        => (await Query(predicate, includes, disableTracking: false).FirstOrDefaultAsync(e => e.Id!.Equals(id)))!;
+        => (await Query(predicate, includes, disableTracking: false).FirstOrDefaultAsync(HasId(() => id, Expression.Equal)))!;
 
     public async Task<IEnumerable<TEntity>> GetByIdsAsync(IEnumerable<TKey> ids, Expression<Func<TEntity, bool>>? predicate = null, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null)
     {
         var idList = ids.ToList();
-        return await Query(predicate, includes, disableTracking: false).Where(e => idList.Contains(e.Id)).ToListAsync();
+        return await Query(predicate, includes, disableTracking: false)
+            .Where(HasId(() => idList, (list, key) => Expression.Call(typeof(Enumerable), nameof(Enumerable.Contains), [typeof(TKey)], list, key)))
+            .ToListAsync();
     }
 
     public async Task<IEnumerable<TEntity>> GetAllAsync(Expression<Func<TEntity, bool>>? predicate = null, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null, Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>>? orderBy = null)
         => await Query(predicate, includes, orderBy, disableTracking: false).ToListAsync();
+
+    /// <summary>
+    /// A condition on the entity's own Id property (not the interface's), so that EF Core
+    /// translates it; the value comes from a closure and becomes a query parameter.
+    /// </summary>
+    private static Expression<Func<TEntity, bool>> HasId<TValue>(Expression<Func<TValue>> value, Func<Expression, Expression, Expression> condition)
+    {
+        var entity = Expression.Parameter(typeof(TEntity), "e");
+        var key = Expression.Property(entity, typeof(TEntity).GetProperty(nameof(IEntity<TKey>.Id))!);
+        return Expression.Lambda<Func<TEntity, bool>>(condition(value.Body, key), entity);
+    }
 
     public IQueryable<TEntity> Query(Expression<Func<TEntity, bool>>? predicate = null, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includes = null, Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>>? orderBy = null, bool disableTracking = true, bool ignoreQueryFilters = false)
     {

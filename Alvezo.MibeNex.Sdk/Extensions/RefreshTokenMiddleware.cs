@@ -2,11 +2,13 @@
  * Renews a browser session on the fly: when a request carries the refresh cookie but its access
  * cookie (Authorization) is missing or expired, the middleware trades the refresh token through
  * IRefreshTokenService, writes both new cookies to the response and lets the request go on
- * authenticated with the new access token. A refresh that fails leaves the request as it is.
+ * authenticated with the new access token. Endpoints open to anonymous callers (sign-in, the
+ * refresh endpoint itself) are left alone, and a refresh that fails leaves the request as it is.
  */
 using Alvezo.MibeNex.Sdk.Interfaces;
 using Alvezo.Shared.Modules.Enumerations;
 using Alvezo.Shared.Modules.Interfaces;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -24,6 +26,7 @@ public class RefreshTokenMiddleware(IRefreshTokenService refreshTokenService, IL
     {
         var refreshToken = context.Request.Cookies[RefreshTokenCookie];
         if (!string.IsNullOrEmpty(refreshToken) && !context.Request.Headers.ContainsKey("Authorization")
+            && context.GetEndpoint()?.Metadata.GetMetadata<IAllowAnonymous>() == null
             && IsMissingOrExpired(context.Request.Cookies[AccessTokenCookie]))
         {
             try

@@ -39,6 +39,7 @@ public sealed class HubProcess : IDisposable
         start.Environment["ConnectionStrings__DefaultConnection"] = $"Data Source={Path.Combine(DataDirectory, "MibeNex.db")}";
         start.Environment["AuditServer__Database__ConnectionString"] = $"Data Source={Path.Combine(DataDirectory, "MibeNex.Audit.db")}";
         start.Environment["TokenSignCertificate__Subject"] = TokenCertificateSubject;
+        start.Environment["RateLimiting__IpLimiter__PermitLimit"] = "10000";
         foreach (var (key, value) in settings ?? new Dictionary<string, string>())
             start.Environment[key.Replace(":", "__")] = value;
         _process = Process.Start(start)!;
@@ -46,7 +47,7 @@ public sealed class HubProcess : IDisposable
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-        Client = new HttpClient { BaseAddress = BaseAddress };
+        Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress };
         WaitUntilListening();
     }
 

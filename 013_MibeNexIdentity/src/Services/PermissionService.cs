@@ -74,7 +74,7 @@ namespace MibeNex.Identity.Services
             try
             {
                 // Get the default admin admin set with permissions
-                var defaultAdminSet = await _permissionSetRepo.Query(null)
+                var defaultAdminSet = await _permissionSetRepo.Query(null, disableTracking: false)
                     .Include(ps => ps.Permissions)
                     .FirstOrDefaultAsync(ps => ps.Name == "Default Administrator Permissions");
 
@@ -99,9 +99,8 @@ namespace MibeNex.Identity.Services
                 defaultAdminSet.Permissions.Add(permission);
                 // Local time with its offset is recorded on the set, not on the permission.
                 defaultAdminSet.LastModified = DateTimeOffset.Now;
-                // Only Update is called on the set repo; when the change is saved depends on that
-                // repo.
-                _permissionSetRepo.Update(defaultAdminSet);
+                // The set is tracked, so the new link is saved with the permission when the
+                // caller's unit of work completes.
 
                 _logger.LogInformation($"Added permission '{permission.Name}' (ID: {permission.Id}) to Default Administrator Permissions set");
             }

@@ -176,7 +176,8 @@ public static class CertificateHelper
         {
             // ECDSA is disable for X509SecurityKey key in dotnetcore.
             // thats why for X509SecurityKey we use the RSA (fix)
-            return new X509SecurityKey(cert);
+            // A copy of the certificate without its private key, so only the public key is handed on.
+            return new X509SecurityKey(X509CertificateLoader.LoadCertificate(cert.RawData));
         }
 
         return null;

@@ -41,6 +41,8 @@ public sealed class HostTests : IClassFixture<HostTests.Hub>
         Assert.Equal(HttpStatusCode.OK, (await _hub.Client.GetAsync("swagger")).StatusCode);
         var document = await _hub.Client.GetStringAsync("swagger/v1/swagger.json");
         Assert.Contains("/AlvezoHubInfo/applicationversion", document);
+        Assert.Contains("/swagger-custom.js", await _hub.Client.GetStringAsync("swagger/index.html"));
+        Assert.Equal(HttpStatusCode.OK, (await _hub.Client.GetAsync("swagger-custom.js")).StatusCode);
     }
 
     [Fact]

@@ -15,7 +15,7 @@ using Alvezo.Modules.Feature.MqttServer;
 // using MibeNex.AuditServer; // joined by issue 6, audit server
 // using MibeNex.ConfigStore; // joined by issue 5, config store
 using MibeNex.Identity;
-// using MibeNex.ResourceDiscovery; // joined by issue 4, resource discovery
+using MibeNex.ResourceDiscovery;
 using Alvezo.Modules.Feature.SystemService;
 using Alvezo.Shared.Modules.Interfaces;
 using MibeNexService;
@@ -37,7 +37,7 @@ public class Program
            .AddModule<FeatureJwtAuthentication>()
            .AddModule<FeatureSerilog>()
            .AddModule<MqttServerModule>()
-           // .AddModule<ResourceDiscoveryModule>() // joined by issue 4, resource discovery
+           .AddModule<ResourceDiscoveryModule>()
            .AddModule<IdentityModule>()
            // .AddModule<ConfigStoreModule>() // joined by issue 5, config store
            // .AddModule<AuditServerModule>() // joined by issue 6, audit server

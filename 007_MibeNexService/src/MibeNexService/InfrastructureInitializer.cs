@@ -9,7 +9,7 @@
 // using MibeNex.ConfigStore; // joined by issue 5, config store
 using MibeNex.Identity.Core.Mappings;
 using MibeNex.Identity.Mappings;
-// using MibeNex.ResourceDiscovery.Mappings; // joined by issue 4, resource discovery
+using MibeNex.ResourceDiscovery.Mappings;
 using MibeNex.Shared.Interfaces;
 using MibeNexService.Infrastructure.RateLimiter;
 using Alvezo.Modules;
@@ -21,7 +21,7 @@ using Alvezo.Shared.Modules.Enumerations;
 using Alvezo.Shared.Modules.Interfaces;
 using Alvezo.Modules.Feature.SystemService;
 using MibeNex.Identity;
-// using MibeNex.ResourceDiscovery; // joined by issue 4, resource discovery
+using MibeNex.ResourceDiscovery;
 using System.Diagnostics;
 using System.Reflection;
 using Microsoft.AspNetCore.Builder;
@@ -56,7 +56,7 @@ namespace MibeNexService
 
             config.Services.AddSingleton<TestDataMapper>();
             config.Services.AddSingleton<PrefillDBOptionsMapper>();
-            // config.Services.AddSingleton<ResourceDiscoveryMapper>(); // joined by issue 4, resource discovery
+            config.Services.AddSingleton<ResourceDiscoveryMapper>();
 
             // Register local application IP rate limiter
             InitRateLimit.RegisterIPLimiter(config.Services, config.Configuration);

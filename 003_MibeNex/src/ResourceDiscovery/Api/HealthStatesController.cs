@@ -5,7 +5,6 @@
  * are the unit on the wire in both directions, while the service works with a TimeSpan.
  */
 using MibeNex.ResourceDiscovery.Services;
-using Alvezo.MibeNex.Sdk.Constants;
 using Alvezo.MibeNex.Sdk.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -1,5 +1,4 @@
 using MibeNex.ResourceDiscovery.Interfaces;
-using MibeNex.ResourceDiscovery.Service.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;

@@ -14,7 +14,7 @@ namespace MibeNex.ResourceDiscovery.Mappings;
 
 [Mapper(
     PreferParameterlessConstructors = true, 
-    PreserveReferences = false,
+    UseReferenceHandling = false,
     UseDeepCloning = false,
     ThrowOnPropertyMappingNullMismatch = false,
     ThrowOnMappingNullMismatch = false,

@@ -9,6 +9,7 @@ using MibeNex.ServiceDiscovery.Entities;
 
 using Alvezo.MibeNex.Sdk.Models;
 using Alvezo.MibeNex.Sdk.Utils;
+using MibeNex.ResourceDiscovery.Entities;
 using MibeNex.ResourceDiscovery.Interfaces;
 using Microsoft.Extensions.Logging;
 
@@ -24,5 +25,17 @@ public class ResourceAuthorizationService : IResourceAuthorizationService
     /// </summary>
     public ResourceAuthorizationService()
     {
+    }
+
+    /// <summary>
+    /// A caller with all rights or all resources sees every resource; any other caller only the
+    /// resources its profile names.
+    /// </summary>
+    public IQueryable<GenericResourceEntity> ApplyFilter(IQueryable<GenericResourceEntity> query, PermissionProfile callerProfile)
+    {
+        if (callerProfile.HasAll || callerProfile.HasAllResources)
+            return query;
+        var resources = callerProfile.Resources;
+        return query.Where(r => resources.Contains(r.Id));
     }
 }

@@ -1233,9 +1233,9 @@ namespace MibeNex.ResourceDiscovery.Services
         /// Checks access on the profile itself rather than through _authService: HasAll,
         /// HasAllResources or the id in Resources grants access. The check runs before the lookup,
         /// so a caller without access always gets UnauthorizedAccessException, and an allowed
-        /// caller gets KeyNotFoundException for an unknown id.
+        /// caller gets null for an unknown id.
         /// </summary>
-        public async Task<GenericResourceDto> GetResourceByIdAsync(Guid resourceId, PermissionProfile callerProfile)
+        public async Task<GenericResourceDto?> GetResourceByIdAsync(Guid resourceId, PermissionProfile callerProfile)
         {
             // Check resource access
             if (!callerProfile.HasAll && !callerProfile.HasAllResources && !callerProfile.Resources.Contains(resourceId))
@@ -1256,7 +1256,7 @@ namespace MibeNex.ResourceDiscovery.Services
             }
 
             _logger.LogWarning("ResourcesService: Resource with Id {0} not found", resourceId);
-            throw new KeyNotFoundException($"Resource with Id {resourceId} not found");
+            return null;
         }
 
         /// <summary>

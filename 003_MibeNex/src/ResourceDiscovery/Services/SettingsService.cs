@@ -41,8 +41,8 @@ namespace MibeNex.ResourceDiscovery.Services
                     // When there is no row, the fallback tick value is used.
                     var settingsEntity = await work.Query<ServiceDiscoverySettingsEntity>().SingleOrDefaultAsync();
                     // The stored ticks are converted back into a TimeSpan. For example, 600000000
-                    // ticks becomes 60 seconds.
-                    settings = new ServiceDiscoverySettings(TimeSpan.FromTicks(settingsEntity?.TimeoutTicks ?? 30));
+                    // ticks becomes 60 seconds; without a stored row the timeout is 30 seconds.
+                    settings = new ServiceDiscoverySettings(TimeSpan.FromTicks(settingsEntity?.TimeoutTicks ?? TimeSpan.FromSeconds(30).Ticks));
                 });
                 await _cachedSettingsSemaphore.WaitAsync();
                 _cachedSettings = settings;

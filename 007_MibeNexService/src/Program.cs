@@ -13,7 +13,7 @@ using Alvezo.Modules.Feature.MachineSettings;
 using Alvezo.Modules.Feature.Https;
 using Alvezo.Modules.Feature.MqttServer;
 // using MibeNex.AuditServer; // joined by issue 6, audit server
-// using MibeNex.ConfigStore; // joined by issue 5, config store
+using MibeNex.ConfigStore;
 using MibeNex.Identity;
 using MibeNex.ResourceDiscovery;
 using Alvezo.Modules.Feature.SystemService;
@@ -39,7 +39,7 @@ public class Program
            .AddModule<MqttServerModule>()
            .AddModule<ResourceDiscoveryModule>()
            .AddModule<IdentityModule>()
-           // .AddModule<ConfigStoreModule>() // joined by issue 5, config store
+           .AddModule<ConfigStoreModule>()
            // .AddModule<AuditServerModule>() // joined by issue 6, audit server
            .RegisterServices(InfrastructureInitializer.RegisterServices)
            .RegisterServices(r =>

@@ -229,7 +229,7 @@ public sealed class ResourceDiscoveryTests : IClassFixture<ResourceDiscoveryTest
         await _hub.CallAsync(HttpMethod.Post, "api/1.0/HealthStates/Settings", _admin, new { timeout = 45 });
         Assert.Equal(45, (int)(await _hub.CallAsync(HttpMethod.Get, "api/1.0/HealthStates/Settings", _admin))!["timeout"]!);
         await _hub.CallAsync(HttpMethod.Post, "api/1.0/HealthStates/Settings", _admin, new { timeout = 30 });
-        Assert.Equal("-1", (string)(await _hub.CallAsync(HttpMethod.Get, Resources + "RegisterResources/cameras/TransactionId", _admin))!);
+        Assert.Equal(-1, (int)(await _hub.CallAsync(HttpMethod.Get, Resources + "RegisterResources/cameras/TransactionId", _admin))!);
     }
 }
 

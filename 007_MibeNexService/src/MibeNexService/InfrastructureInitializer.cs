@@ -6,7 +6,7 @@
  * load the single-page app.
  */
 // using MibeNex.AuditServer; // joined by issue 6, audit server
-// using MibeNex.ConfigStore; // joined by issue 5, config store
+using MibeNex.ConfigStore;
 using MibeNex.Identity.Core.Mappings;
 using MibeNex.Identity.Mappings;
 using MibeNex.ResourceDiscovery.Mappings;

@@ -24,7 +24,6 @@ namespace MibeNexService.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<byte[]>("Value")
-                        .IsRequired()
                         .HasColumnType("BLOB");
 
                     b.Property<int>("VersionCounter")

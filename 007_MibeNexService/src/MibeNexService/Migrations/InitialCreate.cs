@@ -21,7 +21,7 @@ public partial class InitialCreate : Migration
             columns: table => new
             {
                 Id = table.Column<string>(type: "TEXT", nullable: false),
-                Value = table.Column<byte[]>(type: "BLOB", nullable: false),
+                Value = table.Column<byte[]>(type: "BLOB", nullable: true),
                 VersionCounter = table.Column<int>(type: "INTEGER", nullable: false)
             },
             constraints: table =>

@@ -12,7 +12,7 @@ using Alvezo.Modules.Feature.Logging.Serilog;
 using Alvezo.Modules.Feature.MachineSettings;
 using Alvezo.Modules.Feature.Https;
 using Alvezo.Modules.Feature.MqttServer;
-// using MibeNex.AuditServer; // joined by issue 6, audit server
+using MibeNex.AuditServer;
 using MibeNex.ConfigStore;
 using MibeNex.Identity;
 using MibeNex.ResourceDiscovery;
@@ -40,7 +40,7 @@ public class Program
            .AddModule<ResourceDiscoveryModule>()
            .AddModule<IdentityModule>()
            .AddModule<ConfigStoreModule>()
-           // .AddModule<AuditServerModule>() // joined by issue 6, audit server
+           .AddModule<AuditServerModule>()
            .RegisterServices(InfrastructureInitializer.RegisterServices)
            .RegisterServices(r =>
            {

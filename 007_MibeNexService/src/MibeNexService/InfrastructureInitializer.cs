@@ -5,7 +5,7 @@
  * Requests that match no file or endpoint fall back to the UI's index page, so client-side routes
  * load the single-page app.
  */
-// using MibeNex.AuditServer; // joined by issue 6, audit server
+using MibeNex.AuditServer;
 using MibeNex.ConfigStore;
 using MibeNex.Identity.Core.Mappings;
 using MibeNex.Identity.Mappings;

@@ -1,10 +1,9 @@
 /*
  * An audit entry as the server keeps it: stamped with the server's instance id and time, and
  * chained to the entry before it. Its hash is the SHA-256 (lower-case hex) of the previous hash
- * and the stored fields, each on a line of its own, so the chain can be recomputed from the stored
- * rows.
+ * and the stored fields, each on a line of its own (times as Unix milliseconds, as they are
+ * stored), so the chain can be recomputed from the stored rows.
  */
-using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -42,8 +41,8 @@ public class AuditLogEntryServerBase : AuditLogEntryBase
 
     public static string ComputeHash(string previousHash, Guid clientInstanceId, DateTimeOffset clientTimestamp, Guid serverInstanceId, DateTimeOffset serverTimestamp, string auditJsonMessage)
     {
-        string text = string.Join('\n', previousHash, clientInstanceId.ToString(), clientTimestamp.ToString("O", CultureInfo.InvariantCulture),
-            serverInstanceId.ToString(), serverTimestamp.ToString("O", CultureInfo.InvariantCulture), auditJsonMessage);
+        string text = string.Join('\n', previousHash, clientInstanceId, clientTimestamp.ToUnixTimeMilliseconds(),
+            serverInstanceId, serverTimestamp.ToUnixTimeMilliseconds(), auditJsonMessage);
         return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
     }
 }

@@ -5,31 +5,13 @@ using System.Text.Json.Nodes;
 
 namespace MibeNex.Tests;
 
-public sealed class ConfigStoreTests : IClassFixture<ConfigStoreTests.Hub>
+public sealed class ConfigStoreTests : IClassFixture<AdminHubFixture>
 {
-    public sealed class Hub : IAsyncLifetime
-    {
-        public HubProcess Process { get; } = new();
-        public string AdminToken { get; private set; } = string.Empty;
-
-        public async Task InitializeAsync()
-        {
-            await Process.CreateAdministratorAsync();
-            AdminToken = await Process.AccessTokenAsync();
-        }
-
-        public Task DisposeAsync()
-        {
-            Process.Dispose();
-            return Task.CompletedTask;
-        }
-    }
-
     private const string Store = "api/1.0/ConfigStore/";
     private readonly HubProcess _hub;
     private readonly string _admin;
 
-    public ConfigStoreTests(Hub hub)
+    public ConfigStoreTests(AdminHubFixture hub)
     {
         _hub = hub.Process;
         _admin = hub.AdminToken;

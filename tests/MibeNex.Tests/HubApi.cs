@@ -78,3 +78,26 @@ public static class HubApi
         return System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(req));
     }
 }
+
+/// <summary>
+/// A hub shared by the tests of a class, with the first administrator created and signed in.
+/// </summary>
+public sealed class AdminHubFixture : IAsyncLifetime
+{
+    public HubProcess Process { get; } = new();
+    public string AdminToken { get; private set; } = string.Empty;
+    public HttpStatusCode HasAdministratorBefore { get; private set; }
+
+    public async Task InitializeAsync()
+    {
+        HasAdministratorBefore = (await Process.Client.GetAsync("api/v1/Users/has-administrator")).StatusCode;
+        await Process.CreateAdministratorAsync();
+        AdminToken = await Process.AccessTokenAsync();
+    }
+
+    public Task DisposeAsync()
+    {
+        Process.Dispose();
+        return Task.CompletedTask;
+    }
+}

@@ -8,34 +8,17 @@ using System.Text.Json.Nodes;
 
 namespace MibeNex.Tests;
 
-public sealed class IdentityTests : IClassFixture<IdentityTests.Hub>
+public sealed class IdentityTests : IClassFixture<AdminHubFixture>
 {
-    public sealed class Hub : IAsyncLifetime
-    {
-        public HubProcess Process { get; } = new();
-        public string AdminToken { get; private set; } = string.Empty;
-
-        public async Task InitializeAsync()
-        {
-            Assert.Equal(HttpStatusCode.NotFound, (await Process.Client.GetAsync("api/v1/Users/has-administrator")).StatusCode);
-            await Process.CreateAdministratorAsync();
-            AdminToken = await Process.AccessTokenAsync();
-        }
-
-        public Task DisposeAsync()
-        {
-            Process.Dispose();
-            return Task.CompletedTask;
-        }
-    }
-
     private readonly HubProcess _hub;
     private readonly string _admin;
+    private readonly HttpStatusCode _hadAdministrator;
 
-    public IdentityTests(Hub hub)
+    public IdentityTests(AdminHubFixture hub)
     {
         _hub = hub.Process;
         _admin = hub.AdminToken;
+        _hadAdministrator = hub.HasAdministratorBefore;
     }
 
     private static readonly List<string> _customPermissions = [];
@@ -45,6 +28,7 @@ public sealed class IdentityTests : IClassFixture<IdentityTests.Hub>
     [Fact]
     public async Task The_first_administrator_is_created_once()
     {
+        Assert.Equal(HttpStatusCode.NotFound, _hadAdministrator);
         Assert.Equal("true", await _hub.Client.GetStringAsync("api/v1/Users/has-administrator"));
         var again = await _hub.Client.PostAsJsonAsync("api/v1/Users/administrator",
             new { email = "second@hub.example", firstName = "S", lastName = "A", password = HubApi.AdminPassword });

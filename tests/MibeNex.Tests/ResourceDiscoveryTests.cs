@@ -10,31 +10,13 @@ using System.Text.Json.Nodes;
 
 namespace MibeNex.Tests;
 
-public sealed class ResourceDiscoveryTests : IClassFixture<ResourceDiscoveryTests.Hub>
+public sealed class ResourceDiscoveryTests : IClassFixture<AdminHubFixture>
 {
-    public sealed class Hub : IAsyncLifetime
-    {
-        public HubProcess Process { get; } = new();
-        public string AdminToken { get; private set; } = string.Empty;
-
-        public async Task InitializeAsync()
-        {
-            await Process.CreateAdministratorAsync();
-            AdminToken = await Process.AccessTokenAsync();
-        }
-
-        public Task DisposeAsync()
-        {
-            Process.Dispose();
-            return Task.CompletedTask;
-        }
-    }
-
     private const string Resources = "api/1.0/Resources/";
     private readonly HubProcess _hub;
     private readonly string _admin;
 
-    public ResourceDiscoveryTests(Hub hub)
+    public ResourceDiscoveryTests(AdminHubFixture hub)
     {
         _hub = hub.Process;
         _admin = hub.AdminToken;

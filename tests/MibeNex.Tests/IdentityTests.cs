@@ -45,6 +45,9 @@ public sealed class IdentityTests : IClassFixture<AdminHubFixture>
         Assert.Contains(cookies, c => c.StartsWith("Authorization=ey"));
         Assert.Contains(cookies, c => c.StartsWith("refresh=ey"));
         Assert.Equal("", (string)(await response.Content.ReadFromJsonAsync<JsonObject>())!["access_token"]!);
+        using var withCookie = new HttpRequestMessage(HttpMethod.Get, "api/1.0/AlvezoHubInfo/applicationversion");
+        withCookie.Headers.Add("Cookie", cookies.First(c => c.StartsWith("Authorization=")).Split(';')[0]);
+        Assert.Equal(HttpStatusCode.OK, (await _hub.Client.SendAsync(withCookie)).StatusCode);
 
         var body = await _hub.SignInAsync();
         Assert.StartsWith("ey", (string)body["access_token"]!);

@@ -12,6 +12,7 @@ public class AuditCallbackHandler : IAuditCallbackRegistration, IAuditCallback
 {
     private readonly IInitialAuditHash _initialAuditHash;
     private AuditHashChainEntry? _prevHash;
+    private readonly SemaphoreSlim _chainLock = new(1, 1);
     private ImmutableList<CallbackItem>? _auditCallbacks = ImmutableList<CallbackItem>.Empty;
     private int _nextCallbackId = 1;
 
@@ -31,9 +32,8 @@ public class AuditCallbackHandler : IAuditCallbackRegistration, IAuditCallback
     /// <summary>
     /// Registers an asynchronous callback that is invoked when audit log entries are created from Event-Clients.
     /// </summary>
-    /// <remarks>The provided callback may be invoked concurrently from multiple threads, depending on the
-    /// event configuration. Exceptions thrown by the callback are not handled by this method; callers should ensure
-    /// their callback is robust against concurrent execution if thread safety is required.</remarks>
+    /// <remarks>The provided callback is invoked for one batch at a time, in chain order. Exceptions thrown by
+    /// the callback are not handled by this method.</remarks>
     /// <param name="callback">
     /// A delegate to the callback method.
     /// </param>
@@ -80,6 +80,7 @@ public class AuditCallbackHandler : IAuditCallbackRegistration, IAuditCallback
     /// </returns>
     public async Task CallAuditCallbacks(IReadOnlyCollection<AuditLogEntryBase> auditEntries)
     {
+        using var chainLock = new AutoLock(_chainLock);
         var auditEntriesServer = Convert ( auditEntries );
         IImmutableList<CallbackItem> callbacksToCall = _auditCallbacks!;
         foreach (var callbackItem in callbacksToCall)

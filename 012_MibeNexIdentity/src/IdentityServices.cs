@@ -195,6 +195,7 @@ public class IdentityServices
         {
             with.AutoHelp = true;
             with.HelpWriter = Console.Out;
+            with.IgnoreUnknownArguments = true;
         });
         parser.ParseArguments<CommandLineOptions>(args)
             .WithParsed(o =>

@@ -66,7 +66,7 @@ public sealed class AuditTests
     }
 
     [Fact]
-    public async Task Entries_are_stored_in_a_hash_chain_that_continues_after_a_restart()
+    public async Task Entries_are_stored_in_a_hash_chain_that_continues_after_a_restart_and_under_concurrent_posts()
     {
         string data = Directory.CreateTempSubdirectory("hub").FullName;
         using (var hub = new HubProcess(null, data))
@@ -81,9 +81,12 @@ public sealed class AuditTests
         {
             await PostEntriesAsync(restarted, "{\"auditType\":\"Camera\",\"user\":\"op3\"}");
             await WaitForRowsAsync(data, "AuditType = 'Camera'", 3);
+            await Task.WhenAll(Enumerable.Range(0, 50).Select(_ => PostEntriesAsync(restarted, "{}", "{}", "{}", "{}")));
+            await WaitForRowsAsync(data, "1 = 1", 203);
         }
         var rows = Rows(data);
-        Assert.Equal(["op1", "op2", "op3"], rows.Select(r => (string)r[8]));
+        Assert.Equal(203, rows.Count);
+        Assert.Equal(["op1", "op2", "op3"], rows.Take(3).Select(r => (string)r[8]));
         AssertChained(rows);
     }
 

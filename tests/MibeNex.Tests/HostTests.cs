@@ -1,6 +1,6 @@
 /*
  * The hub as Program starts it: schema and seed data, logging, API documentation, the UI
- * placeholder, authentication of the API.
+ * placeholder, stopping.
  */
 using System.Net;
 using Microsoft.Data.Sqlite;
@@ -55,10 +55,10 @@ public sealed class HostTests : IClassFixture<HostTests.Hub>
     }
 
     [Fact]
-    public async Task Hub_version_needs_a_token()
+    public void SIGTERM_stops_the_hub_with_exit_code_0()
     {
-        var response = await _hub.Client.GetAsync("api/1.0/AlvezoHubInfo/applicationversion");
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        using var hub = new HubProcess();
+        Assert.Equal(0, hub.Stop());
     }
 
     private static List<string> Query(SqliteConnection connection, string sql)

@@ -95,6 +95,16 @@ public sealed class HubProcess : IDisposable
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
+    /// <summary>
+    /// Stops the hub with SIGTERM, as Ctrl+C or a service manager does, and returns its exit code.
+    /// </summary>
+    public int Stop()
+    {
+        Process.Start("kill", ["-TERM", _process.Id.ToString()])!.WaitForExit();
+        _process.WaitForExit();
+        return _process.ExitCode;
+    }
+
     public void Dispose()
     {
         if (!_process.HasExited)

@@ -10,9 +10,9 @@ namespace MibeNex.Tests;
 public sealed class IdentityStartTests
 {
     [Fact]
-    public async Task Prefill_creates_test_data_whose_users_sign_in()
+    public async Task Prefill_creates_test_data_whose_users_sign_in_also_with_a_setting_on_the_command_line()
     {
-        using var hub = new HubProcess(null, null, "--prefilldb", "true", "--users-count", "20", "--groups-count", "4",
+        using var hub = new HubProcess(null, null, "--AuditServer:Database:EnableAuditRetention=false", "--prefilldb", "true", "--users-count", "20", "--groups-count", "4",
             "--roles-count", "3", "--permission-sets-count", "2", "--permissions-count", "2");
         using var db = Open(hub);
         Assert.Equal(20L, Scalar(db, "SELECT COUNT(*) FROM UserEntity WHERE Email LIKE '%@prefill.example'"));

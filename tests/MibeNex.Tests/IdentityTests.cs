@@ -280,7 +280,7 @@ public sealed class IdentityTests : IClassFixture<AdminHubFixture>
     private async Task AssertSpent(string refreshToken)
     {
         var response = await Refresh(refreshToken);
-        Assert.False(response.IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Equal("Refreshtoken was already used", (string)(await response.Content.ReadFromJsonAsync<JsonObject>())!["ErrorMessage"]!);
     }
 

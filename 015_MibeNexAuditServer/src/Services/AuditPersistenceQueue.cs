@@ -109,6 +109,7 @@ internal sealed partial class AuditPersistenceQueue : IHostedService, IAsyncDisp
     }
 
     private Task? _consumer;
+    private int _disposed;
     private CancellationTokenSource? _stopCts;
 
     /// <summary>
@@ -261,6 +262,10 @@ internal sealed partial class AuditPersistenceQueue : IHostedService, IAsyncDisp
     /// </summary>
     public async ValueTask DisposeAsync()
     {
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+        {
+            return;
+        }
         _channel.Writer.TryComplete();
         _stopCts?.Cancel();
         _stopCts?.Dispose();

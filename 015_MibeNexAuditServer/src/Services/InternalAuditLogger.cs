@@ -21,6 +21,7 @@ internal sealed class InternalAuditLogger : IAuditLogger, IHostedService, IAsync
     private readonly ILogger<InternalAuditLogger> _logger;
     private CancellationTokenSource? _stopCts;
     private Task? _consumer;
+    private int _disposed;
 
     public InternalAuditLogger(IAuditCallback callback, ILogger<InternalAuditLogger> logger)
     {
@@ -107,6 +108,10 @@ internal sealed class InternalAuditLogger : IAuditLogger, IHostedService, IAsync
 
     public async ValueTask DisposeAsync()
     {
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+        {
+            return;
+        }
         _channel.Writer.TryComplete();
         _stopCts?.Cancel();
         _stopCts?.Dispose();

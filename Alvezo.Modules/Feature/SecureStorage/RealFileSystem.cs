@@ -1,5 +1,5 @@
 /*
- * The real file system, with the storage folder of its scope created and named as Root.
+ * The real file system for a storage scope.
  */
 using System.IO.Abstractions;
 using Microsoft.Extensions.Logging;
@@ -15,11 +15,5 @@ public class RealFileSystem : FileSystem
 {
     public RealFileSystem(ILogger logger, SecureStorageScope scope)
     {
-        Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-            AppDomain.CurrentDomain.FriendlyName);
-        Directory.CreateDirectory(Root);
-        logger.LogDebug("Storage folder of scope {Scope}: {Root}", scope, Root);
     }
-
-    public string Root { get; }
 }

@@ -4,7 +4,7 @@
  * checks that the name is present and not yet taken before IdentityMapper maps it to an entity for
  * the repository.
  */
-using System.ComponentModel.DataAnnotations;
+using MibeNex.Identity.Core.Exceptions;
 using MibeNex.Identity.Interfaces;
 using MibeNex.Identity.Core.Mappings;
 using MibeNex.Identity.Core.Models;

@@ -3,7 +3,7 @@ using Alvezo.MibeNex.Sdk.Interfaces;
 using Alvezo.MibeNex.Sdk.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
-using System.ComponentModel.DataAnnotations;
+using MibeNex.Identity.Core.Exceptions;
 
 namespace AllaDor.Identity.Api.Services;
 

@@ -2,7 +2,7 @@ using AllaDor.Identity.Api.Interfaces;
 using MibeNex.Identity.Models;
 using MibeNex.Shared.Interfaces;
 using Microsoft.EntityFrameworkCore;
-using System.ComponentModel.DataAnnotations;
+using MibeNex.Identity.Core.Exceptions;
 using System.Security.Cryptography;
 using System.Text;
 

@@ -205,13 +205,40 @@ public sealed class ResourceDiscoveryTests : IClassFixture<AdminHubFixture>
     }
 
     [Fact]
-    public async Task Health_state_settings_are_read_and_written_and_transaction_ids_answer()
+    public async Task Health_state_settings_are_read_and_written()
     {
         Assert.Equal(30, (int)(await _hub.CallAsync(HttpMethod.Get, "api/1.0/HealthStates/Settings", _admin))!["timeout"]!);
         await _hub.CallAsync(HttpMethod.Post, "api/1.0/HealthStates/Settings", _admin, new { timeout = 45 });
         Assert.Equal(45, (int)(await _hub.CallAsync(HttpMethod.Get, "api/1.0/HealthStates/Settings", _admin))!["timeout"]!);
         await _hub.CallAsync(HttpMethod.Post, "api/1.0/HealthStates/Settings", _admin, new { timeout = 30 });
-        Assert.Equal(-1, (int)(await _hub.CallAsync(HttpMethod.Get, Resources + "RegisterResources/cameras/TransactionId", _admin))!);
+    }
+
+    [Fact]
+    public async Task Each_batch_of_a_service_moves_its_transaction_id_on()
+    {
+        var service = await ConnectServiceAsync();
+        async Task<int> TransactionId(object root) => (int)(await _hub.CallAsync(HttpMethod.Get, Resources + $"RegisterResources/{root}/TransactionId", _admin))!;
+        await ConnectChildrenAsync(service, 1);
+        Assert.Equal(1, await TransactionId(service));
+        await ConnectChildrenAsync(service, 1);
+        Assert.Equal(2, await TransactionId(service));
+        Assert.Equal(-1, await TransactionId(Guid.NewGuid()));
+    }
+
+    [Fact]
+    public async Task A_child_of_an_unknown_parent_fails_and_stores_nothing()
+    {
+        var service = await ConnectServiceAsync();
+        Guid good = Guid.NewGuid(), bad = Guid.NewGuid();
+        var failed = await _hub.CallAsync(HttpMethod.Post, Resources + "ConnectResources", _admin, new[]
+        {
+            new { id = good, name = "cam " + good, tags = new[] { "device" }, parentResourceId = service },
+            new { id = bad, name = "cam " + bad, tags = new[] { "device" }, parentResourceId = Guid.NewGuid() }
+        });
+        Assert.Equal(bad.ToString(), (string)failed!.AsArray().Single()!["id"]!);
+        Assert.Contains(good.ToString(), (await _hub.CallAsync(HttpMethod.Get, Resources + "GetResources", _admin))!.ToJsonString());
+        Assert.Equal(HttpStatusCode.NotFound, (await _hub.SendAsync(HttpMethod.Get, Resources + $"GetResource/{bad}", _admin)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await _hub.SendAsync(HttpMethod.Get, Resources + $"GetResourceState/{bad}", _admin)).StatusCode);
     }
 }
 

@@ -14,7 +14,7 @@ namespace MibeNex.ResourceDiscovery.Interfaces
         Task ServiceDisconnectAsync(Guid serviceId);
         Task<List<ResourceRegistration>> ConnectResourcesAsync(IEnumerable<ResourceRegistration> resources);
         Task DisconnectResourcesAsync(List<Guid> resourceIds);
-        Task<ResourceStateDto> GetResourceStateAsync(Guid resourceId, PermissionProfile callerProfile);
+        Task<ResourceStateDto?> GetResourceStateAsync(Guid resourceId, PermissionProfile callerProfile);
         Task UpdateResourceStateAsync(Guid resourceId, ResourceStateMessage resourceState);
         Task AddUserdefinedTagsToResourceAsync(Guid resourceId, List<string> tags);
         Task DeleteUserdefinedTagFromResourceAsync(Guid resourceId, string tag);

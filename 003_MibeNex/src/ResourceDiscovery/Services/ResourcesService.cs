@@ -285,11 +285,11 @@ namespace MibeNex.ResourceDiscovery.Services
             // Holds only the ids of registrations that connected successfully; failed ones are
             // never added here, so they are treated like children missing from the batch.
             var processedResourceIds = new HashSet<Guid>();
+            // Collect the currently connected children of every referenced parent
+            var resourceGroups = new Dictionary<Guid, List<Guid>>();
 
             await _dbExecutor.ExecuteAsync(async work =>
             {
-                // Collect the currently connected children of every referenced parent
-                var resourceGroups = new Dictionary<Guid, List<Guid>>();
 
                 // Build dependency graph
                 var parentChildRelations = from r in resources
@@ -358,6 +358,12 @@ namespace MibeNex.ResourceDiscovery.Services
 
                 await work.CompleteAsync();
             });
+
+            // Each parent of the stored batch is a root whose transaction counter moves on.
+            foreach (var root in resourceGroups.Keys)
+            {
+                await IncLastTransactionId(root.ToString());
+            }
 
             // A parent is added once for every child touched, so duplicates are removed before the
             // health pass. Each parent is then re-evaluated in its own unit of work, after the
@@ -550,18 +556,17 @@ namespace MibeNex.ResourceDiscovery.Services
                 Version = resourceReg.Version
             };
 
-            await resourceRepo.AddAsync(resource);
-
-
             if (resourceReg.ParentResourceId != null)
             {
-                // Throws ArgumentException when the parent does not exist, so through this path a
-                // child can only be created under a stored parent.
+                // Throws ArgumentException when the parent does not exist, before the resource is
+                // added, so through this path a child can only be created under a stored parent.
                 await InternalLinkResourcesAsync(
                     work,
                     resourceReg.ParentResourceId.Value,
                     resource, isSystemDefined: true);
             }
+
+            await resourceRepo.AddAsync(resource);
 
             await InternalAddTagsToResourceAsync(work, resource, resourceReg.Tags, isSystemDefined: true);
 
@@ -1261,10 +1266,9 @@ namespace MibeNex.ResourceDiscovery.Services
 
         /// <summary>
         /// Unlike GetResourceByIdAsync, uses the permission filter. An id the caller may not see,
-        /// an id that does not exist and a resource without a health row all end in the same
-        /// InvalidOperationException.
+        /// an id that does not exist and a resource without a health row all return null.
         /// </summary>
-        public async Task<ResourceStateDto> GetResourceStateAsync(Guid resourceId, PermissionProfile callerProfile)
+        public async Task<ResourceStateDto?> GetResourceStateAsync(Guid resourceId, PermissionProfile callerProfile)
         {
             GenericResourceEntity? resource = null;
             await _dbExecutor.ExecuteAsync(async (IUnitOfWork work) =>
@@ -1278,7 +1282,7 @@ namespace MibeNex.ResourceDiscovery.Services
             }
 
             _logger.LogWarning("ResourcesService: Resource with Id {0} not found", resourceId);
-            throw new InvalidOperationException($"Resource with Id {resourceId} not found");
+            return null;
         }
 
         /// <summary>
@@ -1833,12 +1837,12 @@ namespace MibeNex.ResourceDiscovery.Services
         /// Keeps one counter row per root: the first call for a root creates the row with 1, and
         /// each later call adds 1 and saves.
         /// </summary>
-        private Task<int> IncLastTransactionId(string root)
+        private async Task<int> IncLastTransactionId(string root)
         {
             var lastTransactionId = -1;
 
 
-            _dbExecutor.ExecuteAsync(async (IUnitOfWork work) =>
+            await _dbExecutor.ExecuteAsync(async (IUnitOfWork work) =>
             {
                 // Check if a transaction entry exists
                 var transactionEntity = await work.Query<TransactionEntity>().Where(x => x.Root == root).FirstOrDefaultAsync();
@@ -1865,7 +1869,7 @@ namespace MibeNex.ResourceDiscovery.Services
                     work.Complete();
                 }
             });
-            return Task.FromResult(lastTransactionId);
+            return lastTransactionId;
         }
         /// <summary>
         /// Returns the stored counter for root, or -1 when no row exists for that root.

@@ -1,6 +1,7 @@
 /*
  * HTTPS for Kestrel: when the HttpsCertificate section names a store certificate, https addresses
- * of the host use it; without one the host serves its addresses over plain HTTP.
+ * of the host use it; without one Kestrel serves them with its default, the CN=localhost
+ * development certificate.
  */
 using Alvezo.Modules.Feature.Https.Configs;
 using Alvezo.Shared.Modules.Interfaces;

@@ -290,7 +290,6 @@ namespace MibeNex.ResourceDiscovery.Services
 
             await _dbExecutor.ExecuteAsync(async work =>
             {
-
                 // Build dependency graph
                 var parentChildRelations = from r in resources
                                            where r.ParentResourceId.HasValue

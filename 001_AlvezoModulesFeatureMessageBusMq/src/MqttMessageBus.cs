@@ -4,7 +4,7 @@
  * Subscribing registers the topic filter with the broker and then attaches the subscription's
  * handler to the client's message-received event. Publishers send to their fixed topic and wait
  * for completion. After a disconnect the bus reconnects once, after a delay, with the same
- * options, unless the configured delay is negative.
+ * options, unless the configured delay is negative, and registers the active topic filters again.
  */
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Logging;
@@ -21,6 +21,10 @@ public class MqttMessageBus : IMessageBus
 {
     private readonly IMqttClient _mqttClient;
     private readonly ILogger _logger;
+    /// <summary>
+    /// The topic filters of the active subscriptions, guarded by the lock on the client.
+    /// </summary>
+    private readonly List<string> _topics = new();
 
     public MqttMessageBus(IOptions<MqttMessageBusConfiguration> config, ILogger<MqttMessageBus> logger)
     {
@@ -41,13 +45,21 @@ public class MqttMessageBus : IMessageBus
         };
 
         // A negative ReconnectDelay turns reconnecting off; otherwise the handler waits that many
-        // milliseconds and then reconnects with the options built above.
+        // milliseconds and then reconnects with the options built above. The clean session has
+        // forgotten the subscriptions, so each active topic filter is registered again.
         _mqttClient.DisconnectedAsync += async args =>
         {
             if (config.Value.ReconnectDelay >= 0)
             {
                 await Task.Delay(config.Value.ReconnectDelay);
                 await _mqttClient.ConnectAsync(options);
+                string[] topics;
+                lock (_mqttClient)
+                {
+                    topics = _topics.ToArray();
+                }
+                foreach (var topic in topics)
+                    await _mqttClient.SubscribeAsync(new MqttClientSubscribeOptionsBuilder().WithTopicFilter(topic).Build());
             }
         };
 
@@ -78,6 +90,7 @@ public class MqttMessageBus : IMessageBus
         lock (_mqttClient)
         {
             _mqttClient.ApplicationMessageReceivedAsync += subscriber.HandleMessage;
+            _topics.Add(exchange);
         }
         return subscriber;
     }
@@ -116,6 +129,7 @@ public class MqttMessageBus : IMessageBus
             lock (_bus._mqttClient)
             {
                 _bus._mqttClient.ApplicationMessageReceivedAsync -= HandleMessage;
+                _bus._topics.Remove(_topic);
             }
         }
 

@@ -77,8 +77,6 @@ public class OAuthProviderHelper
         using var userInfo = JsonDocument.Parse(content);
         context.RunClaimActions(userInfo.RootElement);
 
-        context.Identity?.AddClaim(new Claim(ClaimTypes.Role, "admin"));
-
         if (context.AccessToken != null)
             context.Identity?.AddClaim(new Claim("access_token", context.AccessToken));
 

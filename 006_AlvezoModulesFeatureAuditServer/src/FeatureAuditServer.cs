@@ -75,7 +75,7 @@ public class FeatureAuditServer : IMainEntry
 
         var app = c.RequestPipeline;
 
-        if (opts.HttpJsonProtocolEnabled || opts.HttpGrpcProtocolEnabled)
+        if (opts.HttpJsonProtocolEnabled)
         {
             RegisterAuditJson(services, app);
         }

@@ -142,14 +142,15 @@ public class IdentityServices
         // temporary scope is created. Disposing it releases everything resolved for seeding.
         using (var scope = s.ApplicationServices.CreateScope())
         {
-            // Changes the monitor's current options instance. The cookie lives 10 minutes with
-            // sliding renewal: a request after more than half its life, for example at minute 6,
-            // reissues it for a fresh 10 minutes. HttpOnly keeps the cookie out of reach of
-            // browser script.
+            // Changes the monitor's cached options instance of the cookie scheme, which its handler
+            // reads. The cookie lives 10 minutes with sliding renewal: a request after more than
+            // half its life, for example at minute 6, reissues it for a fresh 10 minutes. HttpOnly
+            // keeps the cookie out of reach of browser script.
             var options = scope.ServiceProvider.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>();
-            options.CurrentValue.ExpireTimeSpan = TimeSpan.FromMinutes(10);
-            options.CurrentValue.SlidingExpiration = true;
-            options.CurrentValue.Cookie.HttpOnly = true;
+            var cookieOptions = options.Get(CookieAuthenticationDefaults.AuthenticationScheme);
+            cookieOptions.ExpireTimeSpan = TimeSpan.FromMinutes(10);
+            cookieOptions.SlidingExpiration = true;
+            cookieOptions.Cookie.HttpOnly = true;
             // The seeding calls run one after another, and each Wait blocks, so start-up continues
             // only after all of them finish. A failure comes out of ConfigureServices as an
             // AggregateException.

@@ -70,6 +70,7 @@ public class ConsumerBase : IConsumer
         {
             sub.Unsubscribe();
         }
+        _subscriptions.Clear();
 
         return Task.CompletedTask;
     }

@@ -82,7 +82,8 @@ public sealed class AuditTests
             await PostEntriesAsync(restarted, "{\"auditType\":\"Camera\",\"user\":\"op3\"}");
             await WaitForRowsAsync(data, "AuditType = 'Camera'", 3);
             await Task.WhenAll(Enumerable.Range(0, 50).Select(_ => PostEntriesAsync(restarted, "{}", "{}", "{}", "{}")));
-            await WaitForRowsAsync(data, "1 = 1", 203);
+            // Stopped at once: the entries still buffered are stored before the hub ends.
+            Assert.Equal(0, restarted.Stop());
         }
         var rows = Rows(data);
         Assert.Equal(203, rows.Count);

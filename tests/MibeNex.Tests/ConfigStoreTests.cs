@@ -64,8 +64,9 @@ public sealed class ConfigStoreTests : IClassFixture<AdminHubFixture>
         await AsService(HttpMethod.Post, Store + "Configs/JsonValue/layout", new { rows = 2 });
         var own = (await AsService(HttpMethod.Get, Store + "Configs"))!.AsArray();
         Assert.Equal($"[{serviceId}]layout", (string)own.Single()!["key"]!);
-        var users = (await _hub.CallAsync(HttpMethod.Get, Store + "Configs", _admin))!.AsArray();
-        Assert.DoesNotContain(users, c => (string)c!["configName"]! == "layout");
+        // The user's list (404 while the user has no configs) holds none of the service's.
+        var users = await _hub.SendAsync(HttpMethod.Get, Store + "Configs", _admin);
+        Assert.DoesNotContain("layout", await users.Content.ReadAsStringAsync());
 
         var foreign = await _hub.SendAsync(HttpMethod.Get, Store + $"Configs/JsonValue/{Uri.EscapeDataString($"[{serviceId}]layout")}", _admin);
         Assert.False(foreign.IsSuccessStatusCode);

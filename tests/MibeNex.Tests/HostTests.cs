@@ -61,6 +61,15 @@ public sealed class HostTests : IClassFixture<HostTests.Hub>
         Assert.Equal(0, hub.Stop());
     }
 
+    [Fact]
+    public void A_database_that_cannot_be_migrated_stops_the_start()
+    {
+        string data = Directory.CreateTempSubdirectory("hub").FullName;
+        File.WriteAllText(Path.Combine(data, "MibeNex.db"), "not a database");
+        var stopped = Assert.Throws<InvalidOperationException>(() => new HubProcess(null, data));
+        Assert.Contains("Migrating the database failed.", stopped.Message);
+    }
+
     private static List<string> Query(SqliteConnection connection, string sql)
     {
         using var command = connection.CreateCommand();

@@ -68,7 +68,10 @@ public sealed class HubProcess : IDisposable
         while (DateTime.UtcNow < deadline)
         {
             if (_process.HasExited)
+            {
+                _process.WaitForExit();
                 throw new InvalidOperationException("The hub stopped:\n" + Output);
+            }
             if (Output.Contains("Application started"))
                 return;
             Thread.Sleep(100);

@@ -214,6 +214,9 @@ public sealed class IdentityTests : IClassFixture<AdminHubFixture>
         await _hub.CallAsync(HttpMethod.Delete, $"api/v1/Roles/{r}", _admin);
         await _hub.CallAsync(HttpMethod.Delete, $"api/v1/Groups/{g}", _admin);
         Assert.Equal(HttpStatusCode.BadRequest, (await _hub.SendAsync(HttpMethod.Delete, "api/v1/Groups/" + await IdOf("api/v1/Groups/find/Administrators"), _admin)).StatusCode);
+        string administrator = await IdOf("api/v1/Roles/find/Administrator");
+        Assert.Equal(HttpStatusCode.BadRequest, (await _hub.SendAsync(HttpMethod.Put, $"api/v1/Roles/{administrator}/permissionSets", _admin, Array.Empty<string>())).StatusCode);
+        Assert.NotEmpty((await _hub.CallAsync(HttpMethod.Get, $"api/v1/Roles/{administrator}", _admin))!["permissionSets"]!.AsArray());
     }
 
     [Fact]

@@ -179,11 +179,13 @@ public sealed class ResourceDiscoveryTests : IClassFixture<AdminHubFixture>
         Assert.Equal("connected", (string)JsonNode.Parse(line[6..])!["operation"]!);
     }
 
-    [Fact]
-    public async Task The_proxy_reaches_a_registered_service_and_an_unknown_guid_path_answers_503()
+    /// <summary>
+    /// A service on a free loopback port that answers one request with the path it was asked for.
+    /// </summary>
+    internal static (HttpListener Listener, int Port, Task Served) ServeOnce()
     {
         int port = HubProcess.FreePort();
-        using var listener = new HttpListener();
+        var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         var serve = Task.Run(async () =>
@@ -193,6 +195,22 @@ public sealed class ResourceDiscoveryTests : IClassFixture<AdminHubFixture>
             await context.Response.OutputStream.WriteAsync(body);
             context.Response.Close();
         });
+        return (listener, port, serve);
+    }
+
+    [Fact]
+    public async Task The_proxy_reaches_a_registered_service_and_an_unknown_guid_path_answers_503()
+    {
+        var bad = await _hub.SendAsync(HttpMethod.Post, Resources + "ServiceConnect", _admin, new
+        {
+            id = Guid.NewGuid(), name = "Bad address", dnsNameOrIP = "127.0.0.1", tags = new[] { "service" },
+            proxyParameter = new { dnsNameOrIp = "bad host", port = 8000 }
+        });
+        Assert.Equal(HttpStatusCode.InternalServerError, bad.StatusCode);
+        Assert.Equal("", (string)JsonNode.Parse(await bad.Content.ReadAsStringAsync())!["ErrorStack"]!);
+
+        var (listener, port, serve) = ServeOnce();
+        using var _ = listener;
         var service = await ConnectServiceAsync(port);
 
         var proxied = await _hub.CallAsync(HttpMethod.Get, $"{service}/video/1", _admin);
@@ -239,6 +257,30 @@ public sealed class ResourceDiscoveryTests : IClassFixture<AdminHubFixture>
         Assert.Contains(good.ToString(), (await _hub.CallAsync(HttpMethod.Get, Resources + "GetResources", _admin))!.ToJsonString());
         Assert.Equal(HttpStatusCode.NotFound, (await _hub.SendAsync(HttpMethod.Get, Resources + $"GetResource/{bad}", _admin)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await _hub.SendAsync(HttpMethod.Get, Resources + $"GetResourceState/{bad}", _admin)).StatusCode);
+    }
+}
+
+public sealed class ProxyRestartTests
+{
+    [Fact]
+    public async Task After_a_restart_the_proxy_reaches_a_connected_service_over_its_own_scheme()
+    {
+        string data = Directory.CreateTempSubdirectory("hub").FullName;
+        var (listener, port, serve) = ResourceDiscoveryTests.ServeOnce();
+        using var _ = listener;
+        var id = Guid.NewGuid();
+        using (var hub = new HubProcess(null, data))
+        {
+            await hub.CreateAdministratorAsync();
+            await hub.CallAsync(HttpMethod.Post, "api/1.0/Resources/ServiceConnect", await hub.AccessTokenAsync(), new
+            {
+                id, name = "Plain http", dnsNameOrIP = "127.0.0.1", tags = new[] { "service" },
+                proxyParameter = new { useHttps = false, dnsNameOrIp = "127.0.0.1", port }
+            });
+        }
+        using var restarted = new HubProcess(null, data);
+        Assert.Equal("served /live", (string)(await restarted.CallAsync(HttpMethod.Get, $"{id}/live", await restarted.AccessTokenAsync()))!);
+        await serve;
     }
 }
 

@@ -305,7 +305,7 @@ public class ConfigStoreController(IConfigStoreService configStoreService, ILogg
     /// <returns></returns>
     [HttpDelete("Config/{configName}")]
     [SwaggerOperation(Summary = "Delete config",
-        OperationId = "GetConfigStore")]
+        OperationId = "DeleteConfig")]
     [SwaggerResponse(200)]
     [SwaggerResponse(404)]
     [SwaggerResponse(500)]

@@ -80,7 +80,7 @@ public class ConfigStoreService : IConfigStoreService
       return Task.CompletedTask;
     });
 
-    if (configStoreModels == new List<ConfigStoreModel<byte[]>>())
+    if (configStoreModels.Count == 0)
       throw new InvalidOperationException($"No config found for service or user with id: {id}");
 
     return configStoreModels;

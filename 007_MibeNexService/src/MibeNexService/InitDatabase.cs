@@ -1,6 +1,6 @@
 /*
  * Registers the SQLite context and the unit-of-work services, then at startup applies pending EF
- * Core migrations through a short-lived scope.
+ * Core migrations through a short-lived scope; a failed migration stops the start.
  */
 using MibeNex.Shared.Interfaces;
 using Microsoft.EntityFrameworkCore;
@@ -18,7 +18,11 @@ namespace MibeNexService
             {
                 context.Database.Migrate();
             }
-            catch { }
+            catch (Exception exception)
+            {
+                // The hub does not start on a schema that could not be migrated.
+                throw new InvalidOperationException("Migrating the database failed.", exception);
+            }
         }
 
         public static void RegisterServices(IServiceCollection services, IConfigurationRoot configuration, string? externalConnection = null)

@@ -19,9 +19,9 @@ namespace MibeNex.Identity.Models
             var port = emailSettingSection.GetValue<int>("Port");
 
             services.AddFluentEmail(defaultFromEmail);
-            // Registered after AddFluentEmail, so resolving a single ISender gets this one, which
-            // holds one SmtpClient for the app's lifetime.
-            services.AddSingleton<FluentEmail.Core.Interfaces.ISender>(x => new SmtpSender(new SmtpClient(host, port)));
+            // Registered after AddFluentEmail, so resolving a single ISender gets this one. An
+            // SmtpClient sends one message at a time, so the sender makes one for each send.
+            services.AddSingleton<FluentEmail.Core.Interfaces.ISender>(x => new SmtpSender(() => new SmtpClient(host, port)));
         }
     }
 }

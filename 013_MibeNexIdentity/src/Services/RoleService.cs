@@ -187,6 +187,13 @@ public class RoleService : BaseListServiceKeyGuid<RoleCreate, RoleUpdate, RoleEn
             throw new NotFoundException(EntityName, id);
         }
 
+        // As in the delete method, the system-generated sets of the system Administrator role are
+        // protected: a list that leaves one of them out is refused before anything is changed.
+        if (role.IsSystemGenerated && role.Name == "Administrator" && role.PermissionSets.Any(t => t.IsSystemGenerated && !permissionSetIds.Contains(t.Id)))
+        {
+            throw new ValidationException("Edit of Administrator Role is forbidden");
+        }
+
         // The clear happens before any lookup, so an unknown id throws after the role's previous
         // sets were removed from the tracked collection. An empty list leaves the role with no
         // permission sets.

@@ -5,7 +5,8 @@
  * failed save is retried after delays from RetryDelayFactory, and after MaxRetryAttempts failures
  * the entry is appended to the dead-letter list. Enqueue and the consumer share enqueued and
  * dequeued counters, and Enqueue turns them into a queue depth and a high-water mark. StartAsync
- * must run before anything is consumed, and StopAsync or DisposeAsync completes the channel and
+ * must run before anything is consumed. StopAsync completes the channel and lets the consumer
+ * drain it, cancelling only when the host gives up; DisposeAsync completes the channel and
  * cancels the consumer.
  */
 using Alvezo.Shared.Modules.Feature.Audit.Common;
@@ -80,13 +81,15 @@ internal sealed partial class AuditPersistenceQueue : IHostedService, IAsyncDisp
 
     /// <summary>
     /// Never blocks because the channel is unbounded, so TryWrite fails only once the writer has
-    /// been completed by StopAsync or DisposeAsync. The counters are updated after the whole batch
-    /// is written, so depth is measured once per batch, not per entry.
+    /// been completed by StopAsync or DisposeAsync; the caller then gets an exception instead of
+    /// losing the entries unseen. The counters are updated after the whole batch is written, so
+    /// depth is measured once per batch, not per entry.
     /// </summary>
     public void Enqueue(IReadOnlyCollection<AuditLogEntryServerBase> entries)
     {
         foreach (var entry in entries)
-            _channel.Writer.TryWrite(entry);
+            if (!_channel.Writer.TryWrite(entry))
+                throw new InvalidOperationException("The audit persistence queue is stopped.");
 
         var totalEnqueued = Interlocked.Add(ref _enqueuedCount, entries.Count);
         // Clamped at zero because another caller's entries can be dequeued before that caller adds
@@ -94,11 +97,14 @@ internal sealed partial class AuditPersistenceQueue : IHostedService, IAsyncDisp
         // here.
         var depth = Math.Max(0L, totalEnqueued - Volatile.Read(ref _dequeuedCount));
 
-        var previous = Volatile.Read(ref _highWaterMark);
-        if (depth <= previous)
-            return;
-
-        Volatile.Write(ref _highWaterMark, depth);
+        // Raised by compare-and-swap, so a concurrent batch with a smaller depth cannot lower it.
+        long previous;
+        do
+        {
+            previous = Volatile.Read(ref _highWaterMark);
+            if (depth <= previous)
+                return;
+        } while (Interlocked.CompareExchange(ref _highWaterMark, depth, previous) != previous);
         // Logs only for the batch that carries the mark from below 500 to 500 or more. The mark
         // never falls, so later growth stays silent: marks of 480 and then 620 log once, and a
         // later 900 does not.
@@ -124,14 +130,14 @@ internal sealed partial class AuditPersistenceQueue : IHostedService, IAsyncDisp
     }
 
     /// <summary>
-    /// Completing the writer first lets ReadAllAsync end once the buffer is empty, and the cancel
-    /// that follows interrupts any save or backoff in progress.
+    /// Completing the writer lets ReadAllAsync end once the buffer is drained. Only when the host
+    /// gives up does the cancel interrupt any save or backoff in progress.
     /// </summary>
     public async Task StopAsync(CancellationToken cancellationToken)
     {
-        // Stop accepting new entries and signal the consumer to stop.
+        // Stop accepting new entries; the consumer persists those already buffered.
         _channel.Writer.TryComplete();
-        _stopCts?.Cancel();
+        using var giveUp = cancellationToken.Register(() => _stopCts?.Cancel());
         if (_consumer is { } c)
         {
             // Honor the shutdown token: if the consumer doesn't finish before the host gives up,
@@ -210,9 +216,10 @@ internal sealed partial class AuditPersistenceQueue : IHostedService, IAsyncDisp
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested)
             {
-                // Shutdown aborted this entry without resolving it: try to put it back
-                // on the queue rather than dropping it.
-                _channel.Writer.TryWrite(entry);
+                // Shutdown aborted this entry without resolving it: put it back on the queue, or
+                // into the dead-letter list once the queue is completed, rather than dropping it.
+                if (!_channel.Writer.TryWrite(entry))
+                    ImmutableInterlocked.Update(ref _deadLetter, list => list.Add(entry));
                 // Rethrowing ends the consumer, because the cancellation filter in
                 // RunConsumerAsync matches this exception.
                 throw;
@@ -234,9 +241,10 @@ internal sealed partial class AuditPersistenceQueue : IHostedService, IAsyncDisp
                 }
                 catch (OperationCanceledException)
                 {
-                    // Delay cancelled by shutdown before the retry resolved: try to put the
-                    // entry back on the queue rather than dropping it.
-                    _channel.Writer.TryWrite(entry);
+                    // Delay cancelled by shutdown before the retry resolved: put the entry back
+                    // on the queue, or into the dead-letter list, rather than dropping it.
+                    if (!_channel.Writer.TryWrite(entry))
+                        ImmutableInterlocked.Update(ref _deadLetter, list => list.Add(entry));
                     throw;
                 }
             }

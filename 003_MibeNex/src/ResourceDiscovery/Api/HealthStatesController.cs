@@ -54,7 +54,7 @@ public class HealthStatesController : ControllerBase
     /// Update health state settings.
     /// </summary>
     [HttpPost("Settings")]
-    [SwaggerOperation(Summary = "Update health state settings", OperationId = "GetHealthStateSettings")]
+    [SwaggerOperation(Summary = "Update health state settings", OperationId = "UpdateHealthStateSettings")]
     [SwaggerResponse(Status200OK)]
     [SwaggerResponse(Status500InternalServerError)]
     public async Task <Microsoft.AspNetCore.Mvc.IActionResult> PostHealthStatesSettingsAsync([FromBody] HealthStateSettings postHealthStatesSettingsRequest, CancellationToken cancellationToken = default)

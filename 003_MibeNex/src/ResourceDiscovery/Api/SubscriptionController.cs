@@ -44,7 +44,7 @@ namespace MibeNex.ResourceDiscovery.Api
                 serviceIdString = Guid.Empty.ToString();
             }
 
-            var serviceId = Guid.Parse(serviceIdString);
+            Guid.TryParse(serviceIdString, out var serviceId);
             var subscriptionId = Guid.NewGuid();
 
             if (!_subscriptionService.CreateSubscription(subscriptionId, resourcePath, out var reader))
@@ -72,8 +72,10 @@ namespace MibeNex.ResourceDiscovery.Api
                 _subscriptionService.RemoveSubscription(subscriptionId);
             }
 
-            await webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure,
-                "Subscription finished", HttpContext.RequestAborted);
+            // A client that went away has aborted the request, and there is no one left to close with.
+            if (!HttpContext.RequestAborted.IsCancellationRequested)
+                await webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure,
+                    "Subscription finished", HttpContext.RequestAborted);
 
             return new EmptyResult();
         }
@@ -134,7 +136,7 @@ namespace MibeNex.ResourceDiscovery.Api
                 serviceIdString = Guid.Empty.ToString();
             }
 
-            var serviceId = Guid.Parse(serviceIdString);
+            Guid.TryParse(serviceIdString, out var serviceId);
             var subscriptionId = Guid.NewGuid();
 
             if (!_subscriptionService.CreateSubscription(subscriptionId, resourcePath, out _))

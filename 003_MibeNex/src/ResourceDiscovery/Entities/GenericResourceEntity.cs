@@ -26,6 +26,11 @@ public class GenericResourceEntity : IEntity<Guid>
 
     public int Port { get; set; }
 
+    /// <summary>
+    /// Whether the reverse proxy reaches the resource over https, as its proxy parameter says.
+    /// </summary>
+    public bool UseHttps { get; set; }
+
     public string Version { get; set; } = String.Empty;
 
     public string ProxyPath { get; set; } = String.Empty;

@@ -93,9 +93,9 @@ namespace MibeNex.ResourceDiscovery.Services
         /// <summary>
         /// Rebuilds reverse-proxy routes at startup for every stored resource that carries the
         /// service tag and is not Disconnected. The route key is ProxyPath without its leading
-        /// slash, and the target is built from https, the stored host and port, and a trailing
-        /// slash. A service with an empty host, a zero port or an empty path is logged and skipped,
-        /// and the loop goes on with the rest.
+        /// slash, and the target is built from the stored scheme (https or http), host and port,
+        /// and a trailing slash. A service with an empty host, a zero port or an empty path is
+        /// logged and skipped, and the loop goes on with the rest.
         /// </summary>
         private async void ConfigureProxyForConnectedServices()
         {
@@ -142,7 +142,7 @@ namespace MibeNex.ResourceDiscovery.Services
                                 _logger.LogWarning($"{service.Name} has empty ProxyPath, skipping reverse proxy configuration.");
                                 continue;
                             }
-                            _reverseProxyService.AddService(proxypath, $"https://{DNSName}:{port}/");
+                            _reverseProxyService.AddService(proxypath, $"{(service.UseHttps ? "https" : "http")}://{DNSName}:{port}/");
                         }
                     }
                 });
@@ -380,6 +380,12 @@ namespace MibeNex.ResourceDiscovery.Services
         }
 
         /// <summary>
+        /// Escapes the LIKE wildcards and the escape character itself, so a value matches literally.
+        /// </summary>
+        private static string? EscapeLike(string? value)
+            => value?.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+
+        /// <summary>
         /// Validates that a resource registration doesn't contain duplicate Global&lt;Tag&gt;Id values.
         /// </summary>
         private async Task<bool> ValidateGlobalResourceIdAsync(IUnitOfWork work, ResourceRegistration resource)
@@ -403,9 +409,10 @@ namespace MibeNex.ResourceDiscovery.Services
             foreach (var globalIdAttr in globalIdAttributes)
             {
                 // Matching uses SQL LIKE on both key and value, evaluated by the database under
-                // its collation. The resource's own rows are excluded by id, so its stored values
-                // never count as duplicates of themselves.
-                if (await attributeQuery.AnyAsync(a => EF.Functions.Like(a.Key, globalIdAttr.Key) && EF.Functions.Like(a.Value, globalIdAttr.Value) && a.ResourceId != resource.Id))
+                // its collation, with the wildcards % and _ escaped so they match only themselves.
+                // The resource's own rows are excluded by id, so its stored values never count as
+                // duplicates of themselves.
+                if (await attributeQuery.AnyAsync(a => EF.Functions.Like(a.Key, EscapeLike(globalIdAttr.Key), "\\") && EF.Functions.Like(a.Value, EscapeLike(globalIdAttr.Value), "\\") && a.ResourceId != resource.Id))
                 {
                     _logger.LogWarning($"Duplicate {globalIdAttr.Key} found (case-insensitive): {globalIdAttr.Value}");
                     return false;
@@ -552,6 +559,7 @@ namespace MibeNex.ResourceDiscovery.Services
                 DNSNameOrIP = resourceReg.DNSNameOrIP,
                 ProxyPath = $"/{resourceReg.Id}",
                 Port = resourceReg.ProxyParameter?.Port ?? 0,
+                UseHttps = resourceReg.ProxyParameter?.UseHttps ?? false,
                 Version = resourceReg.Version
             };
 
@@ -679,6 +687,7 @@ namespace MibeNex.ResourceDiscovery.Services
             // the stored id, so the startup proxy key stays the id text.
             resource.ProxyPath = $"/{resourceReg.Id}";
             resource.Port = resourceReg.ProxyParameter?.Port ?? resource.Port;
+            resource.UseHttps = resourceReg.ProxyParameter?.UseHttps ?? resource.UseHttps;
 
 
 
@@ -1783,21 +1792,21 @@ namespace MibeNex.ResourceDiscovery.Services
         public async Task UpdateServiceName(Guid serviceId, string name)
         {
             // The service is looked up first, so an unknown id or a resource that is not a service
-            // throws InvalidOperationException before the name is examined. Uniqueness is checked
-            // next, then ValidateServiceName trims and validates the name. Subscribers are
-            // notified only after CompleteAsync.
+            // throws InvalidOperationException before the name is examined. ValidateServiceName
+            // trims and validates the name next, then the trimmed name is checked for uniqueness.
+            // Subscribers are notified only after CompleteAsync.
             await _dbExecutor.ExecuteAsync(async (IUnitOfWork work) =>
             {
                 var resourceRepo = work.GetRepository<GenericResourceEntity, Guid>();
                 var resourceQuery = work.Query<GenericResourceEntity>();
                 var resource = GetServiceById(serviceId, work, resourceQuery);
 
-                if (!IsServiceNameUnique(name, resourceQuery))
+                var newName = ValidateServiceName(name);
+                if (!IsServiceNameUnique(newName, resourceQuery))
                 {
-                    throw new ArgumentException($"Service with name {name} already exists");
+                    throw new ArgumentException($"Service with name {newName} already exists");
                 }
 
-                var newName = ValidateServiceName(name);
                 resource.Name = newName;
 
                 resourceRepo.Update(resource);

@@ -25,6 +25,11 @@ namespace MibeNex.ResourceDiscovery.Services
         private ConcurrentDictionary<string, string> _proxyConfig = new ConcurrentDictionary<string, string>();
         private volatile ProxyConfig _config;
         private readonly ILogger<ReverseProxyService> _logger;
+        /// <summary>
+        /// Serialises the refreshes, so a snapshot built from an older map is never published after
+        /// a newer one.
+        /// </summary>
+        private readonly object _refreshLock = new();
 
         public ReverseProxyService(ILogger<ReverseProxyService> logger)
         {
@@ -41,71 +46,74 @@ namespace MibeNex.ResourceDiscovery.Services
 
         public void RefreshMapping()
         {
-            var endpoints = new List<ClusterConfig>();
-            var routes = new List<RouteConfig>();
-            foreach (var serviceRoute in _proxyConfig.Keys)
+            lock (_refreshLock)
             {
-                // Every URL is checked again on each rebuild. One invalid entry throws and aborts
-                // the whole refresh, so the previous snapshot stays published. The exception
-                // reaches the caller after the map has already been changed.
-                if (!Uri.TryCreate(_proxyConfig[serviceRoute], UriKind.Absolute, out var destUri))
+                var endpoints = new List<ClusterConfig>();
+                var routes = new List<RouteConfig>();
+                // Entries are read as pairs, so a route removed meanwhile is simply not seen.
+                foreach (var (serviceRoute, url) in _proxyConfig)
                 {
-                    throw new InvalidDataException($"No valid URI for proxy configuration of {serviceRoute} with URI {_proxyConfig[serviceRoute]}");
+                    // Every URL is checked again on each rebuild. AddService checks a URL before it
+                    // enters the map, so an invalid one never stays there to abort later refreshes.
+                    if (!Uri.TryCreate(url, UriKind.Absolute, out var destUri))
+                    {
+                        throw new InvalidDataException($"No valid URI for proxy configuration of {serviceRoute} with URI {url}");
+                    }
+
+                    // Each cluster has exactly one destination, so reusing the key "destination1" in
+                    // every cluster causes no clash.
+                    var destinations = new Dictionary<string, DestinationConfig>(StringComparer.OrdinalIgnoreCase) { { "destination1", new DestinationConfig { Address = url } } };
+                    var cluster = new ClusterConfig { ClusterId = serviceRoute, Destinations = destinations };
+                    endpoints.Add(cluster);
+                    // Example: the route "orders" matches /orders/{**catch-all}, so /orders/api/items
+                    // is forwarded as /api/items. Request headers are copied, X-Forwarded headers are
+                    // set except Prefix, and X-Forwarded-Prefix is set to "/orders".
+                    var route = new RouteConfig
+                    {
+                        RouteId = serviceRoute,
+                        ClusterId = cluster.ClusterId,
+                        Match = new RouteMatch
+                        {
+                            Path = $"/{serviceRoute}/{{**catch-all}}"
+                        },
+                        Transforms =
+                        [
+                            new Dictionary<string, string>
+                            {
+                                { "PathRemovePrefix", Uri.EscapeDataString(serviceRoute) }
+                            },
+                            new Dictionary<string, string>
+                            {
+                                { "RequestHeadersCopy", "true" }
+                            },
+                            new Dictionary<string, string>
+                            {
+                                { "X-Forwarded", "Set" },
+                                { "Prefix", "Off" }
+                            },
+                            new Dictionary<string, string>
+                            {
+                                { "RequestHeader", "X-Forwarded-Prefix" },
+                                { "Set", SanitizeForwardedPrefix(serviceRoute) }
+                            },
+                        ],
+                    };
+                    routes.Add(route);
                 }
 
-                // Each cluster has exactly one destination, so reusing the key "destination1" in
-                // every cluster causes no clash.
-                var destinations = new Dictionary<string, DestinationConfig>(StringComparer.OrdinalIgnoreCase) { { "destination1", new DestinationConfig { Address = _proxyConfig[serviceRoute] } } };
-                var cluster = new ClusterConfig { ClusterId = serviceRoute, Destinations = destinations };
-                endpoints.Add(cluster);
-                // Example: the route "orders" matches /orders/{**catch-all}, so /orders/api/items
-                // is forwarded as /api/items. Request headers are copied, X-Forwarded headers are
-                // set except Prefix, and X-Forwarded-Prefix is set to "/orders".
-                var route = new RouteConfig
+                if (_config == null)
                 {
-                    RouteId = serviceRoute,
-                    ClusterId = cluster.ClusterId,
-                    Match = new RouteMatch
-                    {
-                        Path = $"/{serviceRoute}/{{**catch-all}}"
-                    },
-                    Transforms =
-                    [
-                        new Dictionary<string, string>
-                        {
-                            { "PathRemovePrefix", Uri.EscapeDataString(serviceRoute) }
-                        },
-                        new Dictionary<string, string>
-                        {
-                            { "RequestHeadersCopy", "true" }
-                        },
-                        new Dictionary<string, string>
-                        {
-                            { "X-Forwarded", "Set" },
-                            { "Prefix", "Off" }
-                        },
-                        new Dictionary<string, string>
-                        {
-                            { "RequestHeader", "X-Forwarded-Prefix" },
-                            { "Set", SanitizeForwardedPrefix(serviceRoute) }
-                        },
-                    ],
-                };
-                routes.Add(route);
-            }
-
-            if (_config == null)
-            {
-                _config = new ProxyConfig(routes, endpoints);
-            }
-            else
-            {
-                // The new snapshot is published before the old token is cancelled. This way, when
-                // YARP reacts to the change and calls GetConfig again, it already receives the new
-                // routes.
-                var oldConfig = _config;
-                _config = new ProxyConfig(routes, endpoints);
-                oldConfig.SignalChange();
+                    _config = new ProxyConfig(routes, endpoints);
+                }
+                else
+                {
+                    // The new snapshot is published before the old token is cancelled. This way, when
+                    // YARP reacts to the change and calls GetConfig again, it already receives the new
+                    // routes.
+                    var oldConfig = _config;
+                    _config = new ProxyConfig(routes, endpoints);
+                    oldConfig.SignalChange();
+                }
             }
         }
         
@@ -130,6 +138,10 @@ namespace MibeNex.ResourceDiscovery.Services
 
         public void AddService(string serviceRoute, string url)
         {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out _))
+            {
+                throw new InvalidDataException($"No valid URI for proxy configuration of {serviceRoute} with URI {url}");
+            }
             _proxyConfig.AddOrUpdate(serviceRoute, url, (key, oldvalue) => url);
             RefreshMapping();
         }

@@ -52,17 +52,20 @@ public class SubscriptionService: ISubscriptionService
     
     public void RemoveSubscription(Guid subscriptionId)
     {
-        var key = _subscriptions.Keys.FirstOrDefault(k => k.id == subscriptionId);
-        if (key != default && _subscriptions.TryRemove(key, out var channel))
+        // An id registered with several paths has a channel for each, and all of them go.
+        foreach (var key in _subscriptions.Keys.Where(k => k.id == subscriptionId))
         {
-            // Use TryComplete instead of Complete to safely handle already-completed channels
-            if (channel.Writer.TryComplete())
+            if (_subscriptions.TryRemove(key, out var channel))
             {
-                _logger.LogDebug($"SubscriptionService: Removed subscription {subscriptionId}");
-            }
-            else
-            {
-                _logger.LogDebug($"SubscriptionService: Subscription {subscriptionId} was already completed");
+                // Use TryComplete instead of Complete to safely handle already-completed channels
+                if (channel.Writer.TryComplete())
+                {
+                    _logger.LogDebug($"SubscriptionService: Removed subscription {subscriptionId}");
+                }
+                else
+                {
+                    _logger.LogDebug($"SubscriptionService: Subscription {subscriptionId} was already completed");
+                }
             }
         }
     }
@@ -70,12 +73,14 @@ public class SubscriptionService: ISubscriptionService
     public void CompleteAllSubscriptions()
     {
         _logger.LogInformation($"SubscriptionService: Completing all {_subscriptions.Count} active subscriptions");
-        foreach (var subscription in _subscriptions)
+        foreach (var key in _subscriptions.Keys)
         {
-            // TryComplete tolerates channels that RemoveSubscription has already completed.
-            subscription.Value.Writer.TryComplete();
+            // Each channel is removed and completed together, so one created meanwhile is either
+            // completed here or stays in the map. TryComplete tolerates channels that
+            // RemoveSubscription has already completed.
+            if (_subscriptions.TryRemove(key, out var channel))
+                channel.Writer.TryComplete();
         }
-        _subscriptions.Clear();
     }
     
     public void NotifySubscribers(string resourcePath, string message)

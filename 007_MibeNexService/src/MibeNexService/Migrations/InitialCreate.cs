@@ -39,6 +39,7 @@ public partial class InitialCreate : Migration
                 LocalId = table.Column<string>(type: "TEXT", nullable: false),
                 DNSNameOrIP = table.Column<string>(type: "TEXT", nullable: false),
                 Port = table.Column<int>(type: "INTEGER", nullable: false),
+                UseHttps = table.Column<bool>(type: "INTEGER", nullable: false),
                 Version = table.Column<string>(type: "TEXT", nullable: false),
                 ProxyPath = table.Column<string>(type: "TEXT", nullable: false)
             },

@@ -29,7 +29,8 @@ namespace MibeNex.Identity.Core.Services
         ITestUserGroupsDataService testUserGroupsDataService,
         ITestRolesDataService testRoleDataService,
         ITestPermissionSetsDataService testPermissionSetsDataService,
-        ITestPermissionsDataService testPermissionsDataService) : IPrefillDBWithTestDataService
+        ITestPermissionsDataService testPermissionsDataService,
+        IPasswordService passwordService) : IPrefillDBWithTestDataService
     {
         /// <summary>
         /// Every dependency is null-checked here, so a null one fails when the service is built
@@ -45,6 +46,7 @@ namespace MibeNex.Identity.Core.Services
         private readonly ITestRolesDataService testRoleDataService = testRoleDataService ?? throw new ArgumentNullException(nameof(testRoleDataService));
         private readonly ITestPermissionSetsDataService testPermissionSetsDataService = testPermissionSetsDataService ?? throw new ArgumentNullException(nameof(testPermissionSetsDataService));
         private readonly ITestPermissionsDataService testPermissionsDataService = testPermissionsDataService ?? throw new ArgumentNullException(nameof(testPermissionsDataService));
+        private readonly IPasswordService passwordService = passwordService ?? throw new ArgumentNullException(nameof(passwordService));
 
         /// <summary>
         /// Returns normally both when prefill is switched off and when it fails, so callers cannot
@@ -79,7 +81,7 @@ namespace MibeNex.Identity.Core.Services
                         var userTest = testUsersDataService.CreateTestItem(t => !emails.Contains(t.Email));
                         var user = mapper.ToUserCreate(userTest);
                         var userEntity = await managementService.UserService.AddAsync(user);
-                        userEntity.PasswordHash = userTest.Password;
+                        userEntity.PasswordHash = passwordService.HashPassword(userTest.Password);
                         userEntity.Status =  UserStatus.Registered;
                         // Adding the new email keeps later iterations from reusing it, since the
                         // set was filled before the loop and does not see rows added here.

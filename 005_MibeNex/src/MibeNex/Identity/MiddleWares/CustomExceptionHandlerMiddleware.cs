@@ -3,7 +3,6 @@ using MibeNex.Identity.Api.Exceptions;
 using MibeNex.Identity.Core.Exceptions;
 using Microsoft.AspNetCore.Http;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 
 namespace MibeNex.Identity.MiddleWares
@@ -41,7 +40,8 @@ namespace MibeNex.Identity.MiddleWares
             {
                 ErrorMessage = exception.Message,
                 ErrorContext = $"{context.Request.Method.ToUpper()} {context.Request.Path}",
-                ErrorStack = GetFullExceptionInfo(exception),
+                // The stack trace and inner exceptions go to the log above, not to the client.
+                ErrorStack = string.Empty,
                 AdditionalInfo = string.Empty
             };
 
@@ -71,20 +71,6 @@ namespace MibeNex.Identity.MiddleWares
             context.Response.StatusCode = (int)httpStatus;
             var content = JsonSerializer.Serialize(errorModel);
             await context.Response.WriteAsync(content);
-        }
-
-        private static string GetFullExceptionInfo(Exception? ex)
-        {
-            var info = new StringBuilder();
-            if (ex != null)
-            {
-                do
-                {
-                    info.AppendLine($"--> {ex.Message} Stack: {ex.StackTrace}");
-                    ex = ex.InnerException!;
-                } while (ex != null);
-            }
-            return info.ToString();
         }
     }
 

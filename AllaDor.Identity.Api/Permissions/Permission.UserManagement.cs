@@ -19,8 +19,7 @@ namespace Alvezo.Permissions
     {
         /// <summary>
         /// Compile-time constants, unlike the Guid fields below, can appear in attribute arguments
-        /// and switch cases. Each must match its Guid twin character for character, since nothing
-        /// here ties the two together.
+        /// and switch cases. Each Guid below is parsed from its constant.
         /// </summary>
         public const string ListUsersIDString = "eb632c8a-0198-7001-8c69-735573650000";
         public const string EditUsersIDString = "eb632c8b-0198-7001-8564-695573650000";
@@ -47,32 +46,32 @@ namespace Alvezo.Permissions
         public string PermissionHashCode => "8225d96e0125d74a48592280d88f63bc";
 
         /// <summary>
-        /// Parsed once during type initialization; a malformed literal would throw there, on the
+        /// Parsed once during type initialization; a malformed constant would throw there, on the
         /// first touch of any static member.
         /// </summary>
-        public static readonly Guid ListUsersID = new Guid("eb632c8a-0198-7001-8c69-735573650000");
+        public static readonly Guid ListUsersID = new Guid(ListUsersIDString);
 
-        public static readonly Guid EditUsersID = new Guid("eb632c8b-0198-7001-8564-695573650000");
-        public static readonly Guid ResetPasswordID = new Guid("2e2a7832-0199-7001-8265-735061730000");
+        public static readonly Guid EditUsersID = new Guid(EditUsersIDString);
+        public static readonly Guid ResetPasswordID = new Guid(ResetPasswordIDString);
 
-        public static readonly Guid ListGroupsID = new Guid("eb632c8b-0198-7001-8c69-7347726f0000");
+        public static readonly Guid ListGroupsID = new Guid(ListGroupsIDString);
 
-        public static readonly Guid EditGroupsID = new Guid("eb632c8b-0198-7001-8564-6947726f0000");
+        public static readonly Guid EditGroupsID = new Guid(EditGroupsIDString);
 
-        public static readonly Guid ListRolesID = new Guid("19216a7d-0199-7001-8c69-73526f6c0000");
+        public static readonly Guid ListRolesID = new Guid(ListRolesIDString);
 
-        public static readonly Guid EditRolesID = new Guid("19216a7d-0199-7001-8564-69526f6c0000");
+        public static readonly Guid EditRolesID = new Guid(EditRolesIDString);
 
-        public static readonly Guid ListPermissionSetsID = new Guid("eb632c8b-0198-7001-8c69-506553650000");
+        public static readonly Guid ListPermissionSetsID = new Guid(ListPermissionSetsIDString);
 
-        public static readonly Guid EditPermissionSetsID = new Guid("eb632c8b-0198-7001-8564-506553650000");
+        public static readonly Guid EditPermissionSetsID = new Guid(EditPermissionSetsIDString);
 
-        public static readonly Guid ListResourceGroupsID = new Guid("eb632c8b-0198-7001-8c69-526547720000");
+        public static readonly Guid ListResourceGroupsID = new Guid(ListResourceGroupsIDString);
 
-        public static readonly Guid EditResourceGroupsID = new Guid("eb632c8b-0198-7001-8564-526547720000");
+        public static readonly Guid EditResourceGroupsID = new Guid(EditResourceGroupsIDString);
 
         /// Access User Management of the Alvezo Hub
-        public static readonly Guid AccessUserManagementID = new Guid("86487de2-019d-7001-8163-55734d610000");
+        public static readonly Guid AccessUserManagementID = new Guid(AccessUserManagementIDString);
 
         /// <summary>
         /// An iterator: nothing is built until enumeration, and every pass creates fresh

@@ -12,9 +12,9 @@ namespace Alvezo.Permissions
     public class AuditPermissions : IPermissionProvider
     {
 #pragma warning disable S1075
-        public static readonly Guid AccessAuditID = new("88b6d51d-019e-7005-8163-634175640000");
+        public static readonly Guid AccessAuditID = new(AccessAuditIDString);
         /// <summary>
-        /// Must hold the same value as the Guid above. A const string can be used where only
+        /// The Guid above is parsed from it. A const string can be used where only
         /// compile-time constants are allowed, such as attribute arguments.
         /// </summary>
         public const string AccessAuditIDString = "88b6d51d-019e-7005-8163-634175640000";

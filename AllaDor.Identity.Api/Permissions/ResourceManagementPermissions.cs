@@ -35,7 +35,7 @@ public class ResourceManagementPermissions : IPermissionProvider
         (
             "Access Resource Management",
             AccessResourceManagementID,
-            $"With activating this permission, users are enabled to access the resource management within the Geutebrück Hub.",
+            "With activating this permission, users are enabled to access the resource management within the Geutebrück Hub.",
             "Resource Management/Access Resource Management"
         );
 
@@ -44,7 +44,7 @@ public class ResourceManagementPermissions : IPermissionProvider
         (
             "Remove Resources",
             RemoveResourcesID,
-            $"With activating this permission, users are enabled to remove resources and their associated childs in the Geutebrück Hub resource management.",
+            "With activating this permission, users are enabled to remove resources and their associated childs in the Geutebrück Hub resource management.",
             "Resource Management/Remove Resources"
         );
     }

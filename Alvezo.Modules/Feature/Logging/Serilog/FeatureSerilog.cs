@@ -25,15 +25,15 @@ public class FeatureSerilog : IMainBase
     /// Reads the default Serilog configuration section once, so every ILogger&lt;T&gt; resolved
     /// from the container writes through this single logger.
     /// </summary>
-    private static void RegisterServices(IServiceRegistration serviceConfiguration)
+    private static void RegisterServices(IServiceRegistration registration)
     {
         // Create the Serilog Logger
         Logger serilogLogger = new LoggerConfiguration()
-            .ReadFrom.Configuration(serviceConfiguration.Configuration)
+            .ReadFrom.Configuration(registration.Configuration)
             .CreateLogger();
 
         // Register ILoggerFactory + ILogger<T> via Serilog
-        serviceConfiguration.Services.AddLogging(loggingBuilder =>
+        registration.Services.AddLogging(loggingBuilder =>
         {
             // dispose: true ties the logger's disposal to the service provider.
             loggingBuilder.AddSerilog(serilogLogger, dispose: true);

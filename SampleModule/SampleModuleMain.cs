@@ -34,7 +34,7 @@ public class SampleModuleMain : IMainEntry
         ComplexQueryAndDelete();
     }
 
-    private void FastSQLiteCompatibleUpdateOrGenerate1000UsersAsync()
+    private void FastSQLiteCompatibleUpdateOrGenerate1000Channels()
     {
         _dbExecutor.Execute((work) =>
         {
@@ -49,11 +49,11 @@ public class SampleModuleMain : IMainEntry
                 // ExecuteUpdate sends one UPDATE straight to the database and bypasses change
                 // tracking. For example, Id 7 becomes "Updated Channel 7" without waiting for
                 // Complete.
-                channels.ExecuteUpdate(user => user.SetProperty(c => c.Name, c => "Updated Channel " + c.Id));
+                channels.ExecuteUpdate(setters => setters.SetProperty(c => c.Name, c => "Updated Channel " + c.Id));
             }
             else if (count < 1000)
             {
-                channels.ExecuteUpdate(user => user.SetProperty(c => c.Name, c => "Updated Channel " + c.Id));
+                channels.ExecuteUpdate(setters => setters.SetProperty(c => c.Name, c => "Updated Channel " + c.Id));
                 // Fills the gap: with 990 rows, Range(990, 10) yields 990 to 999, so ten channels
                 // named "channel: 990" to "channel: 999" are added.
                 var addChannels = Enumerable.Range(count, 1000 - count).Select(i => new MediaChannelEntity
@@ -84,8 +84,8 @@ public class SampleModuleMain : IMainEntry
         _dbExecutor.Execute((work) =>
         {
             var query = work.Query<MediaChannelEntity>();
-            var channels = query.Where(query => query.Id > 10).ToList();
-            var secondQueryResult = query.Where(query => query.Name.StartsWith("Ch")).ToList();
+            var channels = query.Where(c => c.Id > 10).ToList();
+            var secondQueryResult = query.Where(c => c.Name.StartsWith("Ch")).ToList();
             var repo = work.GetRepository<MediaChannelEntity, int>();
             // Union drops items found by both filters using MediaChannelEntity's default reference
             // equality, since the class overrides no Equals. Each remaining channel is then

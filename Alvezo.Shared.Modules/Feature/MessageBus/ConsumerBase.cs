@@ -57,7 +57,7 @@ public class ConsumerBase : IConsumer
 
             // The attribute's Exchange and Shared become the subscription's exchange and
             // SharedQueue option.
-            var subscription = bus.Subscribe(exchangeAttr.Exchange, new SubscribeOptions { SharedQueue = exchangeAttr.Shared }, handler)!;
+            var subscription = bus.Subscribe(exchangeAttr.Exchange, new SubscribeOptions { SharedQueue = exchangeAttr.Shared }, handler);
             _subscriptions.Add(subscription);
         }
 

@@ -62,9 +62,9 @@ public class AuditCallbackHandler : IAuditCallbackRegistration, IAuditCallback
         
         foreach (AuditLogEntryBase entry in auditEntries)
         {
-            var server = new AuditLogEntryServerBase(entry, _prevHash, AuditLogSeverity.Informational);
-            convertedList.Add(server);
-            _prevHash = server.Hash;
+            var serverEntry = new AuditLogEntryServerBase(entry, _prevHash, AuditLogSeverity.Informational);
+            convertedList.Add(serverEntry);
+            _prevHash = serverEntry.Hash;
         }
         
         _initialAuditHash.InitialOrLastWrittenHash = _prevHash;

@@ -228,7 +228,6 @@ public class ConfigStoreController(IConfigStoreService configStoreService, ILogg
         {
             ConfigStoreKeyString key = string.IsNullOrEmpty(serviceName) ? configName : ConfigStoreKey.GenerateLocal(serviceName, configName);
             await _configStoreService.WriteConfigAsBinary(key, binaryValue);
-            await Task.FromResult(true);
             return Ok(key.ToString());
         }
         catch (Exception ex)

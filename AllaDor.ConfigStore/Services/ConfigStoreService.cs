@@ -39,7 +39,7 @@ public class ConfigStoreService : IConfigStoreService
       var repo = work.GetRepository<ConfigStoreEntity, string>();
 
       // Get configstore list item with the given key from database
-      var configStoreListItem = work.Query<ConfigStoreEntity>().Where(cfgStr => cfgStr.Id == keyStr).FirstOrDefault();
+      var configStoreListItem = work.Query<ConfigStoreEntity>().Where(cfg => cfg.Id == keyStr).FirstOrDefault();
       if (configStoreListItem != null)
       {
         // Delete config from repository
@@ -63,7 +63,7 @@ public class ConfigStoreService : IConfigStoreService
     await _dbExecutor.ExecuteAsync(work =>
     {
       var repo = work.GetRepository<ConfigStoreEntity, string>();
-      var configStoreList = work.Query<ConfigStoreEntity>().Where(cfgStr => cfgStr.Id.StartsWith($"[{id}]")).ToList();
+      var configStoreList = work.Query<ConfigStoreEntity>().Where(cfg => cfg.Id.StartsWith($"[{id}]")).ToList();
 
       foreach (var configStoreListItem in configStoreList)
       {
@@ -101,7 +101,7 @@ public class ConfigStoreService : IConfigStoreService
     await _dbExecutor.ExecuteAsync(work =>
     {
       var repo = work.GetRepository<ConfigStoreEntity, string>();
-      ConfigStoreEntity? configStoreListItem = work.Query<ConfigStoreEntity>().Where(cfgStr => cfgStr.Id == key.ToString()).FirstOrDefault();
+      ConfigStoreEntity? configStoreListItem = work.Query<ConfigStoreEntity>().Where(cfg => cfg.Id == key.ToString()).FirstOrDefault();
 
       if (configStoreListItem == null)
         throw new ArgumentNullException();
@@ -169,7 +169,7 @@ public class ConfigStoreService : IConfigStoreService
     await _dbExecutor.ExecuteAsync(async work =>
     {
       var repo = work.GetRepository<ConfigStoreEntity, string>();
-      var configStoreListItem = work.Query<ConfigStoreEntity>().Where(cfgStr => cfgStr.Id == key).FirstOrDefault();
+      var configStoreListItem = work.Query<ConfigStoreEntity>().Where(cfg => cfg.Id == key).FirstOrDefault();
 
       if (configStoreListItem != null)
       {

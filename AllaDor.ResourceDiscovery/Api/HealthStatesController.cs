@@ -63,7 +63,7 @@ public class HealthStatesController : ControllerBase
         {
             // The seconds are widened to long before conversion, so a Timeout of 30 becomes a
             // TimeSpan of 00:00:30.
-            var settings = new ServiceDiscoverySettings(TimeSpan.FromSeconds((long)postHealthStatesSettingsRequest.Timeout));
+            var settings = new ServiceDiscoverySettings(TimeSpan.FromSeconds(postHealthStatesSettingsRequest.Timeout));
             await _settingsService.UpdateSettingsAsync(settings);
             return Ok();
         }

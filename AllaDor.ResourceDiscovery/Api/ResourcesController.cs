@@ -81,7 +81,7 @@ namespace MibeNex.ResourceDiscovery.Api
             {
                 sw.Stop();
                 _logger.LogDebug("ServiceConnect failed. Duration: {Duration}ms", sw.ElapsedMilliseconds);
-                return BadRequest("Failed to register Service: " + ex.Message.ToString());
+                return BadRequest("Failed to register Service: " + ex.Message);
             }
         }
 

@@ -484,7 +484,7 @@ namespace MibeNex.ResourceDiscovery.Services
         /// InvalidOperationException when no tag has that name or none of them is linked with that
         /// flag.
         /// </summary>
-        private void InternalDeleteTagFromResourceAsync(IUnitOfWork work, GenericResourceEntity resource, string tagName, bool isSystemDefined)
+        private void InternalDeleteTagFromResource(IUnitOfWork work, GenericResourceEntity resource, string tagName, bool isSystemDefined)
             {
 
                 _logger.LogDebug("ResourcesService: Delete tag from resource with Id {0}", resource.Id);
@@ -614,7 +614,7 @@ namespace MibeNex.ResourceDiscovery.Services
         /// </summary>
         private async Task InternalUpdateHealthStateAsync(IUnitOfWork work, GenericResourceEntity resource, ResourceStateMessage resourceState)
         {
-            var resourceStateQuery = work.GetRepository<ResourceStateEntity, int>();
+            var resourceStateRepo = work.GetRepository<ResourceStateEntity, int>();
 
             if (resource.HealthState != null)
             {
@@ -635,7 +635,7 @@ namespace MibeNex.ResourceDiscovery.Services
                 // clears any earlier one.
                 resource.HealthState.StateMessage = resourceState.Message;
 
-                resourceStateQuery.Update(rsEntity);
+                resourceStateRepo.Update(rsEntity);
             }
             else
             {
@@ -652,7 +652,7 @@ namespace MibeNex.ResourceDiscovery.Services
 
                 // A row created here gets ConnectTime and LastPing set to now even for a state
                 // other than Connected, and gets DisconnectTime only for Disconnected.
-                await resourceStateQuery.AddAsync(resourceStateEntity);
+                await resourceStateRepo.AddAsync(resourceStateEntity);
                 resource.HealthState = resourceStateEntity;
             }
         }
@@ -691,8 +691,8 @@ namespace MibeNex.ResourceDiscovery.Services
 
 
 
-            var backupRepo = work.GetRepository<GenericResourceEntity, Guid>();
-            backupRepo.Update(resource);
+            var resourceRepo = work.GetRepository<GenericResourceEntity, Guid>();
+            resourceRepo.Update(resource);
         }
 
         // --- Service Discovery Logic ---
@@ -719,15 +719,15 @@ namespace MibeNex.ResourceDiscovery.Services
                         if (parent.HealthState.State == ResourceHealthState.Connected)
                         {
                             await InternalUpdateHealthStateAsync(work, parent, new ResourceStateMessage(ResourceHealthState.Warning));
-                            var typeName = _mapper.ToGenericResourceDto(parent);
-                            NotifyResourceSubscribers(typeName.Tags.ToList(), "warning", typeName);
+                            var resourceDto = _mapper.ToGenericResourceDto(parent);
+                            NotifyResourceSubscribers(resourceDto.Tags.ToList(), "warning", resourceDto);
                         }
                     }
                     else if (parent.HealthState.State == ResourceHealthState.Warning)
                     {
                         await InternalUpdateHealthStateAsync(work, parent, new ResourceStateMessage(ResourceHealthState.Connected));
-                        var typeName = _mapper.ToGenericResourceDto(parent);
-                        NotifyResourceSubscribers(typeName.Tags.ToList(), "connected", typeName);
+                        var resourceDto = _mapper.ToGenericResourceDto(parent);
+                        NotifyResourceSubscribers(resourceDto.Tags.ToList(), "connected", resourceDto);
                     }
 
                 }
@@ -746,7 +746,7 @@ namespace MibeNex.ResourceDiscovery.Services
             // an updated resource are added to parentList for a later health pass, while a new
             // resource adds nothing there. On success it registers a proxy route when
             // ProxyParameter is present and sends a "connected" notification.
-            GenericResourceDto? typeName = null;
+            GenericResourceDto? resourceDto = null;
             var baseQuery = BaseResourceQuery(work);
             GenericResourceEntity? resource;
             if (resourceReg.Id != null)
@@ -762,7 +762,7 @@ namespace MibeNex.ResourceDiscovery.Services
                     }
 
                     // Create new ResourceEntity
-                    typeName = await InternalAddResourceAsync(work, resourceReg);
+                    resourceDto = await InternalAddResourceAsync(work, resourceReg);
                 }
                 else
                 {
@@ -771,7 +771,7 @@ namespace MibeNex.ResourceDiscovery.Services
                     parentList.AddRange(resource.ParentRelationships.Select(pr => pr.ParentId).ToList());
                     await InternalUpdateResourceAsync(work, resource, resourceReg);
                     await InternalUpdateHealthStateAsync(work, resource, new ResourceStateMessage(ResourceHealthState.Connected));
-                    typeName = _mapper.ToGenericResourceDto(resource!);
+                    resourceDto = _mapper.ToGenericResourceDto(resource!);
                 }
 
             }
@@ -795,7 +795,7 @@ namespace MibeNex.ResourceDiscovery.Services
                     }
 
                     // Create new ResourceEntity
-                    typeName = await InternalAddResourceAsync(work, resourceReg);
+                    resourceDto = await InternalAddResourceAsync(work, resourceReg);
                 }
                 else
                 {
@@ -804,19 +804,19 @@ namespace MibeNex.ResourceDiscovery.Services
                     parentList.AddRange(resource!.ParentRelationships.Select(pr => pr.ParentId).ToList());
                     await InternalUpdateResourceAsync(work, resource, resourceReg);
                     await InternalUpdateHealthStateAsync(work, resource, new ResourceStateMessage(ResourceHealthState.Connected));
-                    typeName = _mapper.ToGenericResourceDto(resource!);
+                    resourceDto = _mapper.ToGenericResourceDto(resource!);
                 }
             }
 
-            if (typeName != null)
+            if (resourceDto != null)
             {
                 if (resourceReg.ProxyParameter != null)
                 {
                     // Added for any resource that has proxy parameters, not only for
                     // service-tagged ones, and keyed by the id text of the DTO.
-                    _reverseProxyService.AddService(typeName.Id.ToString(), GetProxyUrl(resourceReg.ProxyParameter));
+                    _reverseProxyService.AddService(resourceDto.Id.ToString(), GetProxyUrl(resourceReg.ProxyParameter));
                 }
-                NotifyResourceSubscribers(typeName.Tags.ToList(), "connected", typeName);
+                NotifyResourceSubscribers(resourceDto.Tags.ToList(), "connected", resourceDto);
                 return true;
             }
             return false;
@@ -830,7 +830,7 @@ namespace MibeNex.ResourceDiscovery.Services
         /// </summary>
         private async Task InternalDisconnectResourceAsync(IUnitOfWork work, IQueryable<GenericResourceEntity> query, Guid resourceId, List<Guid> parentList)
         {
-            var queryList = new List<Guid>();
+            var childIds = new List<Guid>();
             var resource = await query.FirstOrDefaultAsync(r => r.Id == resourceId);
             if (resource == null)
             {
@@ -842,15 +842,15 @@ namespace MibeNex.ResourceDiscovery.Services
             // health pass leaves them alone because by then they are Disconnected.
             await InternalUpdateHealthStateAsync(work, resource, new ResourceStateMessage(ResourceHealthState.Disconnected));
 
-            queryList = resource.ChildRelationships.Select(pr => pr.ChildId).ToList();
+            childIds = resource.ChildRelationships.Select(pr => pr.ChildId).ToList();
 
-            var typeName = _mapper.ToGenericResourceDto(resource);
-            if (typeName != null)
+            var resourceDto = _mapper.ToGenericResourceDto(resource);
+            if (resourceDto != null)
             {
-                NotifyResourceSubscribers(typeName.Tags.ToList(), "disconnected", typeName);
+                NotifyResourceSubscribers(resourceDto.Tags.ToList(), "disconnected", resourceDto);
             }
 
-            foreach (var childId in queryList)
+            foreach (var childId in childIds)
             {
                 await InternalDisconnectResourceAsync(work, query, childId, parentList);
             }
@@ -874,10 +874,9 @@ namespace MibeNex.ResourceDiscovery.Services
         private ResourceTagEntity? GetResourceTag(IUnitOfWork work, Guid resourceId, Guid tagId, bool isSystemDefined)
         {
             var resourceTagQuery = work.Query<ResourceTagEntity>();
-            var resourceTag = resourceTagQuery
+            return resourceTagQuery
                 .Where(rt => rt.ResourceId == resourceId && rt.TagId == tagId && rt.IsSystemDefined == isSystemDefined)
                 .FirstOrDefault();
-            return resourceTag;
         }
         /// <summary>
         /// Unlike GetResourceTag, ignores IsSystemDefined and only reports whether any link exists.
@@ -1410,7 +1409,7 @@ namespace MibeNex.ResourceDiscovery.Services
                 var resourceEntity = await work.GetRepository<GenericResourceEntity, Guid>().GetAsync(resourceId);
                 if (resourceEntity != null)
                 {
-                    InternalDeleteTagFromResourceAsync(work, resourceEntity, tag, isSystemDefined: false);
+                    InternalDeleteTagFromResource(work, resourceEntity, tag, isSystemDefined: false);
                     _logger.LogDebug("ResourcesService: Tag deleted from resource with Id {0}", resourceId);
 
                 }
@@ -1715,14 +1714,12 @@ namespace MibeNex.ResourceDiscovery.Services
         /// </summary>
         private GenericResourceEntity? GetResourceById(Guid resourceId, IQueryable<GenericResourceEntity> query)
         {
-            var resource = query.Where(res => res.Id == resourceId)
+            return query.Where(res => res.Id == resourceId)
                 .Include(res => res.HealthState)
                 .Include(res => res.Attributes)
                 .Include(res => res.ResourceTags).ThenInclude(res => res.Tag)
                 .Include(res => res.ParentRelationships)
                 .FirstOrDefault();
-
-            return resource;
         }
 
 

@@ -75,8 +75,8 @@ namespace MibeNex.ResourceDiscovery.Services
                 });
                 // Disconnects run one at a time. An exception from one of them skips the rest of
                 // this pass and is logged below.
-                foreach (var service in services.Where(incomeTimeoutService =>
-                             incomeTimeoutService.HealthState.LastPing < lostConnectionTimeout))
+                foreach (var service in services.Where(r =>
+                             r.HealthState.LastPing < lostConnectionTimeout))
                 {
                     await resourcesService.ServiceDisconnectAsync(service.Id);
                     logger.LogWarning($"Service timed out: {service.Id}");

@@ -4,7 +4,7 @@ current model with dotnet-ef, keeping the class, its id 20260312100534_InitialCr
 Run from the repository root: python3 scripts/regenerate_migration.py"""
 import glob, os, re, shutil, subprocess, tempfile
 
-M = "007_MibeNexService/src/MibeNexService/Migrations/"
+M = "MibeNexService/Migrations/"
 kept = {f: open(M + f, encoding="utf-8-sig").read() for f in ("InitialCreate.cs", "InitialCreate.Designer.cs")}
 aside = tempfile.mkdtemp()
 for f in os.listdir(M):

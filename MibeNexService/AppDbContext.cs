@@ -24,10 +24,10 @@ namespace MibeNexService
             base.OnModelCreating(modelBuilder);
             // Assembly.Load throws if any named assembly cannot be found, so each listed module
             // must ship with the service.
-            AddEntititesInModule(modelBuilder, "SampleModule");
-            AddEntititesInModule(modelBuilder, "AllaDor.Identity.Core");
-            AddEntititesInModule(modelBuilder, "AllaDor.ResourceDiscovery");
-            AddEntititesInModule(modelBuilder, "AllaDor.ConfigStore");
+            AddEntitiesInModule(modelBuilder, "SampleModule");
+            AddEntitiesInModule(modelBuilder, "AllaDor.Identity.Core");
+            AddEntitiesInModule(modelBuilder, "AllaDor.ResourceDiscovery");
+            AddEntitiesInModule(modelBuilder, "AllaDor.ConfigStore");
             AddPredefinedTags(modelBuilder);
         }
 
@@ -50,7 +50,7 @@ namespace MibeNexService
             });
         }
 
-        private static void AddEntititesInModule(ModelBuilder modelBuilder, string moduleAssemblyName)
+        private static void AddEntitiesInModule(ModelBuilder modelBuilder, string moduleAssemblyName)
         {
             Assembly asmb = Assembly.Load(moduleAssemblyName);
             // Matches types whose interfaces include any closed form of IEntity<>, such as

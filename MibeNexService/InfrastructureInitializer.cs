@@ -41,12 +41,12 @@ namespace MibeNexService
         {
         }
 
-        public static void RegisterServices(IServiceRegistration config)
+        public static void RegisterServices(IServiceRegistration registration)
         {
-            InitDatabase.RegisterServices(config.Services,config.Configuration);
+            InitDatabase.RegisterServices(registration.Services,registration.Configuration);
 
             // map Claim id to instance
-            config.Services.AddSingleton<IdentityMapper>(provider =>
+            registration.Services.AddSingleton<IdentityMapper>(provider =>
             {
                 // IdentityMapper is built by hand from the discovery service, which the container
                 // resolves on first use of the mapper.
@@ -54,12 +54,12 @@ namespace MibeNexService
                 return new IdentityMapper(discoveryService);
             });
 
-            config.Services.AddSingleton<TestDataMapper>();
-            config.Services.AddSingleton<PrefillDBOptionsMapper>();
-            config.Services.AddSingleton<ResourceDiscoveryMapper>();
+            registration.Services.AddSingleton<TestDataMapper>();
+            registration.Services.AddSingleton<PrefillDBOptionsMapper>();
+            registration.Services.AddSingleton<ResourceDiscoveryMapper>();
 
             // Register local application IP rate limiter
-            InitRateLimit.RegisterIPLimiter(config.Services, config.Configuration);
+            InitRateLimit.RegisterIPLimiter(registration.Services, registration.Configuration);
         }
 
         public static void ConfigureServices(IServiceConfiguration config)

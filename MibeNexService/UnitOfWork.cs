@@ -45,14 +45,12 @@ namespace MibeNexService
 
         public int Complete()
         {
-            var result = _context.SaveChanges();
-            return result;
+            return _context.SaveChanges();
         }
 
         public async Task<int> CompleteAsync()
         {
-            var result = await _context.SaveChangesAsync();
-            return result;
+            return await _context.SaveChangesAsync();
         }
 
         public void CommitTransaction()

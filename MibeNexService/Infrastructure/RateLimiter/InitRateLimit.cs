@@ -58,13 +58,13 @@ namespace MibeNexService.Infrastructure.RateLimiter
       public RateLimitPartition<string> GetPartition(HttpContext httpContext)
       {
          // Clients with no known remote address all share the single Anonymous bucket.
-         var hostName = httpContext.Connection.RemoteIpAddress?.ToString() ?? "Anonymous";
+         var ipAddress = httpContext.Connection.RemoteIpAddress?.ToString() ?? "Anonymous";
 
          // Token limit and tokens per period are both PermitLimit, so each bucket refills
          // completely every Window. With the defaults, an address gets 10 calls per ten minutes,
          // the next 5 wait in the queue oldest first, and the 16th in that period is rejected. A
          // Window that TimeSpan.Parse cannot read throws when a new partition is created.
-         return RateLimitPartition.GetTokenBucketLimiter(hostName, _ => new TokenBucketRateLimiterOptions
+         return RateLimitPartition.GetTokenBucketLimiter(ipAddress, _ => new TokenBucketRateLimiterOptions
          {
             TokenLimit = _options.IpLimiter.PermitLimit,
             QueueProcessingOrder = QueueProcessingOrder.OldestFirst,

@@ -30,12 +30,12 @@ namespace MibeNexService.Infrastructure.RateLimiter
       {
          // Requests without a Name claim, including unauthenticated ones, share one Anonymous
          // bucket with each other.
-         var hostName = httpContext.User.FindFirstValue(System.Security.Claims.ClaimTypes.Name) ?? "Anonymous";
+         var userName = httpContext.User.FindFirstValue(System.Security.Claims.ClaimTypes.Name) ?? "Anonymous";
 
 #pragma warning disable CS8603 // Possible null reference return.
          // With the defaults, a user gets 10 calls every 15 seconds and a further 5 queue oldest
          // first. Later calls in that period are rejected with status 429 and no response body.
-         return RateLimitPartition.GetTokenBucketLimiter(hostName, _ => new TokenBucketRateLimiterOptions
+         return RateLimitPartition.GetTokenBucketLimiter(userName, _ => new TokenBucketRateLimiterOptions
          {
             TokenLimit = _options.UserLimiter.PermitLimit,
             QueueProcessingOrder = QueueProcessingOrder.OldestFirst,

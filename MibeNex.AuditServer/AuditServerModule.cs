@@ -53,7 +53,7 @@ public class AuditServerModule : IMainEntry
 
     private static void Register(IServiceRegistration s)
     {
-        s.Services.Configure<Options.AuditServerOptions>(s.Configuration.GetSection("AuditServer"));
+        s.Services.Configure<Options.AuditServerOptions>(s.Configuration.GetSection(Options.AuditServerOptions.SectionName));
 
         // Environment variables in the configured or default path are expanded, so %PROGRAMDATA%
         // becomes the machine's program data folder.

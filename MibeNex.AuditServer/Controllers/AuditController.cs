@@ -6,6 +6,7 @@
  * record who exported. Each cell goes through CsvEscape, which first prefixes formula-like values
  * with a quote and then applies CSV quoting.
  */
+using Alvezo.Permissions;
 using Alvezo.Shared.Modules.Feature.Audit.Interfaces;
 using MibeNex.AuditServer.Models;
 using MibeNex.AuditServer.Persistence;
@@ -50,7 +51,7 @@ public class AuditController : ControllerBase
     /// export.
     /// </summary>
     [HttpGet]
-    [AuthorizePermission("88b6d51d-019e-7005-8163-634175640000")]
+    [AuthorizePermission(AuditPermissions.AccessAuditIDString)]
     [SwaggerOperation(OperationId = "GetAuditEntries", Summary = "Query audit log")]
     [SwaggerResponse(200, "Paginated audit entries.", typeof(AuditPagedResult))]
     public async Task<IActionResult> GetAsync(
@@ -85,7 +86,7 @@ public class AuditController : ControllerBase
     }
 
     [HttpGet("export")]
-    [AuthorizePermission("88b6d51d-019e-7005-8163-634175640000")]
+    [AuthorizePermission(AuditPermissions.AccessAuditIDString)]
     [SwaggerOperation(OperationId = "ExportAuditEntries", Summary = "Export audit log as CSV")]
     [SwaggerResponse(200, "CSV file download.")]
     public async Task ExportAsync(

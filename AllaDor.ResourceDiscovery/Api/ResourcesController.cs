@@ -1,3 +1,4 @@
+using Alvezo.Permissions;
 using Alvezo.MibeNex.Sdk;
 using Alvezo.MibeNex.Sdk.Models;
 using Alvezo.MibeNex.Sdk.Interfaces;
@@ -167,7 +168,7 @@ namespace MibeNex.ResourceDiscovery.Api
         /// </summary>
         /// <param name="resourceIds"></param>
         /// <returns></returns>
-        [AuthorizePermission("86487de3-019d-7003-8265-6d5265730000", PermissionType.Configuration)]
+        [AuthorizePermission(ResourceManagementPermissions.RemoveResourcesIDString, PermissionType.Configuration)]
         [HttpDelete("DeleteResources")]
         [SwaggerOperation(Summary = "Delete resources", OperationId = "DeleteResources")]
         [SwaggerResponse(200, "Resources deleted successfully.")]

@@ -7,6 +7,7 @@
  * logger. The remaining actions delegate to the permission profile and management services, list
  * external authentication schemes, and start a challenge against a chosen one.
  */
+using Alvezo.Permissions;
 using Asp.Versioning;
 using MibeNex.Identity.Api.Exceptions;
 using MibeNex.Identity.Api.Filters;
@@ -152,7 +153,7 @@ public class OAuthController : ControllerBase
 	/// Request of service secret
 	/// </summary>
 	/// <returns></returns>
-	[AuthorizePermission("86487de3-019d-7004-8365-725265670000", PermissionType.Local)]
+	[AuthorizePermission(SystemandSecurityPermissions.ServiceRegistrationIDString, PermissionType.Local)]
 	[HttpGet("serviceToken")]
 	[SwaggerOperation(Summary = "Request a service secret(token)", OperationId = "RequestServiceSecret")]
 	[SwaggerResponse(200, "Returns service secret", typeof(string))]

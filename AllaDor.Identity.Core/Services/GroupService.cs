@@ -87,7 +87,7 @@ public class GroupService : BaseListServiceKeyGuid<UserGroupCreate, UserGroupUpd
 			// Count is read before the removal, so it limits each step of a batch. For example,
 			// with members A and B, removing [A, B] removes A at count 2, then throws on B at
 			// count 1.
-			if (group.Name == "Administrators" && group.IsSystemGenerated && group.Users.Count <= 1)
+			if (group.Name == ManagementConstants.AdminGroupName && group.IsSystemGenerated && group.Users.Count <= 1)
 			{
 				throw new ValidationException("At least one user has to be member of Administrators Group");
 			}
@@ -146,7 +146,7 @@ public class GroupService : BaseListServiceKeyGuid<UserGroupCreate, UserGroupUpd
 
 			// The check needs both the group and the role to be system-generated with these exact
 			// names. A role named Administrator that is not system-generated can still be removed.
-			if (group.Name == "Administrators" && group.IsSystemGenerated && role.Name == "Administrator" && role.IsSystemGenerated)
+			if (group.Name == ManagementConstants.AdminGroupName && group.IsSystemGenerated && role.Name == ManagementConstants.AdministratorRole && role.IsSystemGenerated)
 			{
 				throw new ValidationException($"Deletion of Administrator Permission Role from the Administrators UserGroup is forbidden");
 			}
@@ -192,7 +192,7 @@ public class GroupService : BaseListServiceKeyGuid<UserGroupCreate, UserGroupUpd
 
 		// Matches on name alone, without IsSystemGenerated, so no group named Administrators can
 		// be deleted.
-		if (entity.Name == "Administrators")
+		if (entity.Name == ManagementConstants.AdminGroupName)
 		{
 			throw new ValidationException("Delete of Administrators UserGroup is forbidden");
 		}
@@ -202,7 +202,7 @@ public class GroupService : BaseListServiceKeyGuid<UserGroupCreate, UserGroupUpd
 	{
 		await base.ValidateUpdateAsync(entity, update);
 
-		if (entity.Name == "Administrators" && entity.IsSystemGenerated)
+		if (entity.Name == ManagementConstants.AdminGroupName && entity.IsSystemGenerated)
 		{
 			// An update that repeats the current name and description passes, so the same form can
 			// be saved again without error.
@@ -227,7 +227,7 @@ public class GroupService : BaseListServiceKeyGuid<UserGroupCreate, UserGroupUpd
 
 		// Unlike the check above, this one ignores IsSystemGenerated, so a user-created group
 		// named Administrators cannot be renamed either.
-		if (entity.Name == "Administrators" && entity.Name != update.Name)
+		if (entity.Name == ManagementConstants.AdminGroupName && entity.Name != update.Name)
 		{
 			throw new ValidationException("Update of name of the Administrators UserGroup is forbidden");
 		}

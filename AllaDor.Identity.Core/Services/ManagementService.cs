@@ -250,22 +250,22 @@ namespace MibeNex.Identity.Services
                     logger.LogInformation("Initializing default Administrator group, role and consolidated permission set");
 
                     // 1. Ensure Default Administrator Role exists
-                    var adminRole = await this.RoleService.GetByNameAsync("Administrator");
-                    // Lookup is by the literal name, so a role renamed from "Administrator" is not
+                    var adminRole = await this.RoleService.GetByNameAsync(ManagementConstants.AdministratorRole);
+                    // Lookup is by name, so a role renamed from "Administrator" is not
                     // found and a second role with that name is created.
                     if (adminRole == null)
                     {
                         // The entity returned by AddAsync is used directly in the linking steps
                         // below.
-                        adminRole = await this.RoleService.AddAsync(new RoleCreateEx("Administrator", "Default Administrator Role", true));
+                        adminRole = await this.RoleService.AddAsync(new RoleCreateEx(ManagementConstants.AdministratorRole, "Default Administrator Role", true));
                         logger.LogInformation("Default Administrator Role created");
                     }
 
                     // 2. Ensure Default Administrator Permissions set exists
-                    var adminPermissionSet = await this.PermissionSetService.GetByNameAsync("Default Administrator Permissions");
+                    var adminPermissionSet = await this.PermissionSetService.GetByNameAsync(ManagementConstants.AdminPermissionSetName);
                     if (adminPermissionSet == null)
                     {
-                        adminPermissionSet = await this.PermissionSetService.AddAsync(new PermissionSetCreateEx("Default Administrator Permissions", "Default Permission Set", true));
+                        adminPermissionSet = await this.PermissionSetService.AddAsync(new PermissionSetCreateEx(ManagementConstants.AdminPermissionSetName, "Default Permission Set", true));
                         logger.LogInformation("Consolidated Administrator Permission Set created");
                     }
 
@@ -382,14 +382,14 @@ namespace MibeNex.Identity.Services
                     }
 
                     // 6. Create Default Administrator Resource Group with HasAllResources enabled
-                    var adminResourceGroup = await this.ResourceGroupService.GetByNameAsync("Default Administrator Resources");
+                    var adminResourceGroup = await this.ResourceGroupService.GetByNameAsync(ManagementConstants.AdminResourceGroupName);
                     // A group created here gets HasAllResources true; an existing one is corrected
                     // below rather than replaced, so its Id and existing links are kept.
                     if (adminResourceGroup == null)
                     {
                         adminResourceGroup = await this.ResourceGroupService.AddAsync(new ResourceGroupCreate
                         {
-                            Name = "Default Administrator Resources",
+                            Name = ManagementConstants.AdminResourceGroupName,
                             Description = "Default Administrator Resource Group granting access to all resources",
                             HasAllResources = true
                         });
@@ -419,12 +419,12 @@ namespace MibeNex.Identity.Services
                     }
 
                     // 7. Create Default Administrator Group and link to role
-                    var adminGroup = await this.GroupService.GetByNameAsync("Administrators");
+                    var adminGroup = await this.GroupService.GetByNameAsync(ManagementConstants.AdminGroupName);
                     // The group name "Administrators" is also what HasAdministratorAccountAsync
                     // and CreateAdministratorAccountAsync search for.
                     if (adminGroup == null)
                     {
-                        adminGroup = await this.GroupService.AddAsync(new UserGroupCreateEx("Administrators", "Default Administrator user group", true));
+                        adminGroup = await this.GroupService.AddAsync(new UserGroupCreateEx(ManagementConstants.AdminGroupName, "Default Administrator user group", true));
                         logger.LogInformation("Default Administrator user group created");
                     }
 
@@ -460,11 +460,11 @@ namespace MibeNex.Identity.Services
                 {
                     // A minimum length of "14" applies only on first creation; otherwise the
                     // stored value stays.
-                    await AddSystemSettingAsync("minPasswordLength", "14");
-                    await AddSystemSettingAsync("reqNumbers", "false");
-                    await AddSystemSettingAsync("reqUpperCase", "false");
-                    await AddSystemSettingAsync("reqLowerCase", "false");
-                    await AddSystemSettingAsync("reqSymboles", "false");
+                    await AddSystemSettingAsync(ManagementConstants.MinPasswordLengthKey, ManagementConstants.MinPasswordLengthValue);
+                    await AddSystemSettingAsync(ManagementConstants.RequiresNumbersKey, ManagementConstants.RequiresNumbersValue);
+                    await AddSystemSettingAsync(ManagementConstants.RequiresUpperCaseLetterKey, ManagementConstants.RequiresUpperCaseLetterValue);
+                    await AddSystemSettingAsync(ManagementConstants.RequiresLowerCaseLetterKey, ManagementConstants.RequiresLowerCaseLetterValue);
+                    await AddSystemSettingAsync(ManagementConstants.RequiresSymbolesKey, ManagementConstants.RequiresSymbolesValue);
                 });
             }
             catch (Exception exception)
@@ -520,11 +520,11 @@ namespace MibeNex.Identity.Services
                     // Each lease value is the options value converted with ToString and is written
                     // only if the key is missing, so later changes to TokenOptions do not update
                     // stored settings.
-                    await AddSystemSettingAsync("UserTokenLease", tokenOptions.Value.UserTokenLeaseTime.ToString());
-                    await AddSystemSettingAsync("UserRefreshTokenLease", tokenOptions.Value.UserRefreshTokenLeaseTime.ToString());
-                    await AddSystemSettingAsync("UserRegisterTokenLease", tokenOptions.Value.UserRegisterTokenLeaseTime.ToString());
-                    await AddSystemSettingAsync("ServiceTokenLease", tokenOptions.Value.ServiceTokenLeaseTime.ToString());    
-                    await AddSystemSettingAsync("ServiceRefreshTokenLease", tokenOptions.Value.ServiceRefreshTokenLeaseTime.ToString());
+                    await AddSystemSettingAsync(ManagementConstants.UserTokenLeaseKey, tokenOptions.Value.UserTokenLeaseTime.ToString());
+                    await AddSystemSettingAsync(ManagementConstants.UserRefreshTokenLeaseKey, tokenOptions.Value.UserRefreshTokenLeaseTime.ToString());
+                    await AddSystemSettingAsync(ManagementConstants.UserRegisterTokenLeaseKey, tokenOptions.Value.UserRegisterTokenLeaseTime.ToString());
+                    await AddSystemSettingAsync(ManagementConstants.ServiceTokenLeaseKey, tokenOptions.Value.ServiceTokenLeaseTime.ToString());    
+                    await AddSystemSettingAsync(ManagementConstants.ServiceRefreshTokenLeaseKey, tokenOptions.Value.ServiceRefreshTokenLeaseTime.ToString());
                 });
             }
             catch (Exception exception)
@@ -540,7 +540,7 @@ namespace MibeNex.Identity.Services
                 {
                     // A factory is passed so that the hostname lookup runs only when the address
                     // setting does not exist yet.
-                    await AddSystemSettingAsync("AlvezoHubExternalAddress", () =>
+                    await AddSystemSettingAsync(ManagementConstants.MibeNexExternalAddressKey, () =>
                     {
                         string hostname = string.Empty;
                         // A Dns failure is logged as a warning and treated as an empty name, so
@@ -589,14 +589,14 @@ namespace MibeNex.Identity.Services
                 await ExecuteInTransactionAsync(async () =>
                 {
                     // Ensure the Default Administrator Permissions set exists
-                    var adminPermissionSet = await this.PermissionSetService.GetByNameAsync("Default Administrator Permissions");
+                    var adminPermissionSet = await this.PermissionSetService.GetByNameAsync(ManagementConstants.AdminPermissionSetName);
                     // The name must match the one used by CreateAdministratorGroupAndRoleAsync, or
                     // a second set would be created.
                     if (adminPermissionSet == null)
                     {
                         this.logger.LogWarning("Default Administrator Permissions set 'Default Administrator Permissions' not found. Creating it now.");
                         adminPermissionSet = await this.PermissionSetService.AddAsync(new PermissionSetCreateEx(
-                            "Default Administrator Permissions",
+                            ManagementConstants.AdminPermissionSetName,
                             "Consolidated permission set containing all registered permissions",
                             true));
                         this.logger.LogInformation("Created Default Administrator Permissions set");
@@ -648,7 +648,7 @@ namespace MibeNex.Identity.Services
                 await ExecuteInTransactionAsync(async () =>
                 {
                     // Ensure the Default Administrator Resources group exists
-                    var adminResourceGroup = await this.ResourceGroupService.GetByNameAsync("Default Administrator Resources");
+                    var adminResourceGroup = await this.ResourceGroupService.GetByNameAsync(ManagementConstants.AdminResourceGroupName);
                     // A group created here is also linked to the Administrator role, but only if
                     // that role already exists; otherwise it is left unlinked.
                     if (adminResourceGroup == null)
@@ -656,7 +656,7 @@ namespace MibeNex.Identity.Services
                         this.logger.LogWarning("Default Administrator Resources group 'Default Administrator Resources' not found. Creating it now.");
                         adminResourceGroup = await this.ResourceGroupService.AddAsync(new ResourceGroupCreate
                         {
-                            Name = "Default Administrator Resources",
+                            Name = ManagementConstants.AdminResourceGroupName,
                             Description = "Default Administrator Resource Group granting access to all resources",
                             HasAllResources = true
                         });
@@ -664,7 +664,7 @@ namespace MibeNex.Identity.Services
                         this.logger.LogInformation("Created Default Administrator Resources group with HasAllResources enabled");
 
                         // Ensure the resource group is linked to the Administrator Role
-                        var adminRole = await this.RoleService.GetByNameAsync("Administrator");
+                        var adminRole = await this.RoleService.GetByNameAsync(ManagementConstants.AdministratorRole);
                         // The null check makes this method work before the role exists, without
                         // failing the transaction.
                         if (adminRole != null && !adminRole.ResourceGroups.Any(rg => rg.Id == adminResourceGroup.Id))
@@ -727,7 +727,7 @@ namespace MibeNex.Identity.Services
             // does not count.
             var admin = await this.UserService.Query(r =>
                    r.Include(t => t.Groups), true)
-                   .FirstOrDefaultAsync(t => t.Groups.Any(p => p.Name == "Administrators"));
+                   .FirstOrDefaultAsync(t => t.Groups.Any(p => p.Name == ManagementConstants.AdminGroupName));
             logger.LogDebug($"Administrator account exists {admin != null}");
 
             // The success response carries no data; password requirements are fetched only on the
@@ -778,7 +778,7 @@ namespace MibeNex.Identity.Services
 
                 // This group must already exist, for example from
                 // CreateAdministratorGroupAndRoleAsync; this method never creates it.
-                var adminGroup = await this.GroupService.GetByNameAsync("Administrators");
+                var adminGroup = await this.GroupService.GetByNameAsync(ManagementConstants.AdminGroupName);
                 if (adminGroup == null)
                 {
                     this.logger.LogError($"Default Administrator user group is absent");

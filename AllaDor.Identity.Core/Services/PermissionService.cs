@@ -76,7 +76,7 @@ namespace MibeNex.Identity.Services
                 // Get the default admin admin set with permissions
                 var defaultAdminSet = await _permissionSetRepo.Query(null, disableTracking: false)
                     .Include(ps => ps.Permissions)
-                    .FirstOrDefaultAsync(ps => ps.Name == "Default Administrator Permissions");
+                    .FirstOrDefaultAsync(ps => ps.Name == ManagementConstants.AdminPermissionSetName);
 
                 // The set is found by exact name; if nobody has created it, new permissions simply
                 // stay unassigned.

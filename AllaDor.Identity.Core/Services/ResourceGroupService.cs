@@ -201,7 +201,7 @@ namespace MibeNex.Identity.Services
             // Both conditions must hold: a group named "Default Administrator Resources" that is
             // not system generated can still be edited. This check runs before the name checks, so
             // any update to the protected group fails.
-            if (entity.IsSystemGenerated && entity.Name == "Default Administrator Resources")
+            if (entity.IsSystemGenerated && entity.Name == ManagementConstants.AdminResourceGroupName)
             {
                 throw new ValidationException($"Edit of {entity.Name} Resource Group is forbidden");
             }
@@ -226,7 +226,7 @@ namespace MibeNex.Identity.Services
 
             // Same protection as for edit: only the system-generated group with this exact name is
             // refused deletion.
-            if (entity.IsSystemGenerated && entity.Name == "Default Administrator Resources")
+            if (entity.IsSystemGenerated && entity.Name == ManagementConstants.AdminResourceGroupName)
             {
                 throw new ValidationException($"Delete of {entity.Name} Resource Group is forbidden");
             }

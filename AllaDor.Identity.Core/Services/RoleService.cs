@@ -132,7 +132,7 @@ public class RoleService : BaseListServiceKeyGuid<RoleCreate, RoleUpdate, RoleEn
             // This check runs only after both existence checks pass. Only system-generated sets
             // are protected on the system Administrator role, so other sets can still be removed
             // from it.
-            if (role.IsSystemGenerated && role.Name == "Administrator" && permissionSet.IsSystemGenerated)
+            if (role.IsSystemGenerated && role.Name == ManagementConstants.AdministratorRole && permissionSet.IsSystemGenerated)
             {
                 throw new ValidationException("Edit of Administrator Role is forbidden");
             }
@@ -189,7 +189,7 @@ public class RoleService : BaseListServiceKeyGuid<RoleCreate, RoleUpdate, RoleEn
 
         // As in the delete method, the system-generated sets of the system Administrator role are
         // protected: a list that leaves one of them out is refused before anything is changed.
-        if (role.IsSystemGenerated && role.Name == "Administrator" && role.PermissionSets.Any(t => t.IsSystemGenerated && !permissionSetIds.Contains(t.Id)))
+        if (role.IsSystemGenerated && role.Name == ManagementConstants.AdministratorRole && role.PermissionSets.Any(t => t.IsSystemGenerated && !permissionSetIds.Contains(t.Id)))
         {
             throw new ValidationException("Edit of Administrator Role is forbidden");
         }
@@ -286,7 +286,7 @@ public class RoleService : BaseListServiceKeyGuid<RoleCreate, RoleUpdate, RoleEn
 
         // The Administrator guard runs before the clear, so a forbidden call leaves the role's
         // resource groups untouched.
-        if (role.IsSystemGenerated && role.Name == "Administrator")
+        if (role.IsSystemGenerated && role.Name == ManagementConstants.AdministratorRole)
         {
             throw new ValidationException("Edit of Administrator Role is forbidden");
         }
@@ -353,7 +353,7 @@ public class RoleService : BaseListServiceKeyGuid<RoleCreate, RoleUpdate, RoleEn
 
         // This matches on the name alone, regardless of IsSystemGenerated, so any role named
         // "Administrator" cannot be deleted.
-        if (entity.Name == "Administrator")
+        if (entity.Name == ManagementConstants.AdministratorRole)
         {
             throw new ValidationException("Delete of Administrator Role is forbidden");
         }
@@ -366,7 +366,7 @@ public class RoleService : BaseListServiceKeyGuid<RoleCreate, RoleUpdate, RoleEn
         // For the system-generated Administrator, changing either the name or the description
         // fails with the generic edit message. Passing the same name and description lets other
         // updates through.
-        if (entity.IsSystemGenerated && entity.Name == "Administrator" && (entity.Name != update.Name || entity.Description != update.Description))
+        if (entity.IsSystemGenerated && entity.Name == ManagementConstants.AdministratorRole && (entity.Name != update.Name || entity.Description != update.Description))
         {
             throw new ValidationException("Edit of Administrator Role is forbidden");
         }
@@ -386,7 +386,7 @@ public class RoleService : BaseListServiceKeyGuid<RoleCreate, RoleUpdate, RoleEn
 
         // This also covers a role named "Administrator" that is not system-generated. For example,
         // renaming such a role passes the first check and fails here.
-        if (entity.Name == "Administrator" && entity.Name != update.Name)
+        if (entity.Name == ManagementConstants.AdministratorRole && entity.Name != update.Name)
         {
             throw new ValidationException("Update of name of the Administrator Role is forbidden");
         }

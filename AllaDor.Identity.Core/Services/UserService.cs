@@ -145,11 +145,11 @@ public class UserService(IdentityMapper mapper, IPasswordService passwordService
     /// </summary>
     readonly HashSet<string> passwordSettings = new()
     {
-       "reqNumbers",
-       "reqSymboles",
-       "reqLowerCase",
-       "reqUpperCase",
-       "minPasswordLength",
+       ManagementConstants.RequiresNumbersKey,
+       ManagementConstants.RequiresSymbolesKey,
+       ManagementConstants.RequiresLowerCaseLetterKey,
+       ManagementConstants.RequiresUpperCaseLetterKey,
+       ManagementConstants.MinPasswordLengthKey,
     };
 
     /// <summary>
@@ -163,11 +163,11 @@ public class UserService(IdentityMapper mapper, IPasswordService passwordService
         var passwordData = await systemSettingService.Query(null, true).Where(i => passwordSettings.Contains(i.Id)).ToDictionaryAsync(i => i.Id, i => i.Value);
         var passwordReq = new PasswordRequirements
         {
-            RequiresNumbers = bool.Parse(passwordData.GetValueOrDefault("reqNumbers") ?? "false"),
-            RequiresSymbols = bool.Parse(passwordData.GetValueOrDefault("reqSymboles") ?? "false"),
-            RequiresLowerCaseLetter = bool.Parse(passwordData.GetValueOrDefault("reqLowerCase") ?? "false"),
-            RequiresUpperCaseLetter = bool.Parse(passwordData.GetValueOrDefault("reqUpperCase") ?? "false"),
-            MinPasswordLength = int.Parse(passwordData.GetValueOrDefault("minPasswordLength") ?? "14"),
+            RequiresNumbers = bool.Parse(passwordData.GetValueOrDefault(ManagementConstants.RequiresNumbersKey) ?? ManagementConstants.RequiresNumbersValue),
+            RequiresSymbols = bool.Parse(passwordData.GetValueOrDefault(ManagementConstants.RequiresSymbolesKey) ?? ManagementConstants.RequiresSymbolesValue),
+            RequiresLowerCaseLetter = bool.Parse(passwordData.GetValueOrDefault(ManagementConstants.RequiresLowerCaseLetterKey) ?? ManagementConstants.RequiresLowerCaseLetterValue),
+            RequiresUpperCaseLetter = bool.Parse(passwordData.GetValueOrDefault(ManagementConstants.RequiresUpperCaseLetterKey) ?? ManagementConstants.RequiresUpperCaseLetterValue),
+            MinPasswordLength = int.Parse(passwordData.GetValueOrDefault(ManagementConstants.MinPasswordLengthKey) ?? ManagementConstants.MinPasswordLengthValue),
         };
 
         return passwordReq;
@@ -279,7 +279,7 @@ public class UserService(IdentityMapper mapper, IPasswordService passwordService
 
         // The lease comes from setting UserRegisterTokenLease, with the TokenOptions value passed
         // as the fallback argument.
-        var tokenTimeout = await systemSettingService.GetByIdAsync("UserRegisterTokenLease", tokenOptions.Value.UserRegisterTokenLeaseTime);
+        var tokenTimeout = await systemSettingService.GetByIdAsync(ManagementConstants.UserRegisterTokenLeaseKey, tokenOptions.Value.UserRegisterTokenLeaseTime);
 
         // Embeds the current password requirements as JSON under the extra entry req.
         var tokenExtras = new List<Tuple<string, string>>()

@@ -52,8 +52,7 @@ namespace MibeNex.Identity.Services
         {
             // A random salt is stored in the result, so hashing the same password twice gives two
             // different strings that both verify.
-            var hashedPassword = _passwordHasher.HashPassword(_invalid, password); // We dont need the user!
-            return hashedPassword;
+            return _passwordHasher.HashPassword(_invalid, password); // We dont need the user!
         }
 
         /// <summary>

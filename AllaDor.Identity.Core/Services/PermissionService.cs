@@ -118,11 +118,9 @@ namespace MibeNex.Identity.Services
         {
             // Returns null when no permission has this name; validation keeps names unique, so at
             // most one row should match.
-            var item = await Query(includes)
+            return await Query(includes)
                 .Where(t => t.Name == name)
                 .FirstOrDefaultAsync();
-
-            return item;
         }
 
         //###########################################

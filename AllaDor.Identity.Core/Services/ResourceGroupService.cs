@@ -158,11 +158,9 @@ namespace MibeNex.Identity.Services
         {
             // Returns null when no group has this name; names are kept unique by the validation
             // below.
-            var item = await Query(includes)
+            return await Query(includes)
                 .Where(t => t.Name == name)
                 .FirstOrDefaultAsync();
-
-            return item;
         }
 
         //###########################################

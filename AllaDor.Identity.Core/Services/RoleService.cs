@@ -312,10 +312,9 @@ public class RoleService : BaseListServiceKeyGuid<RoleCreate, RoleUpdate, RoleEn
         // AsSplitQuery makes EF Core load each included collection in a separate SQL query instead
         // of one large join. The method returns the first role with an exactly matching name, or
         // null.
-        RoleEntity? ent = await Query(includes, false).AsSplitQuery()
+        return await Query(includes, false).AsSplitQuery()
             .Where(t => t.Name == name)
             .FirstOrDefaultAsync();
-        return ent;
     }
 
     protected override Func<IQueryable<RoleEntity>, IIncludableQueryable<RoleEntity, object>> GetIncludeAllFunc()

@@ -161,7 +161,7 @@ public class UserService(IdentityMapper mapper, IPasswordService passwordService
     public async Task<PasswordRequirements> GetPasswordRequirementsAsync()
     {
         var passwordData = await systemSettingService.Query(null, true).Where(i => passwordSettings.Contains(i.Id)).ToDictionaryAsync(i => i.Id, i => i.Value);
-        var passwordReq = new PasswordRequirements
+        return new PasswordRequirements
         {
             RequiresNumbers = bool.Parse(passwordData.GetValueOrDefault(ManagementConstants.RequiresNumbersKey) ?? ManagementConstants.RequiresNumbersValue),
             RequiresSymbols = bool.Parse(passwordData.GetValueOrDefault(ManagementConstants.RequiresSymbolesKey) ?? ManagementConstants.RequiresSymbolesValue),
@@ -169,8 +169,6 @@ public class UserService(IdentityMapper mapper, IPasswordService passwordService
             RequiresUpperCaseLetter = bool.Parse(passwordData.GetValueOrDefault(ManagementConstants.RequiresUpperCaseLetterKey) ?? ManagementConstants.RequiresUpperCaseLetterValue),
             MinPasswordLength = int.Parse(passwordData.GetValueOrDefault(ManagementConstants.MinPasswordLengthKey) ?? ManagementConstants.MinPasswordLengthValue),
         };
-
-        return passwordReq;
     }
 
     /// <summary>
@@ -180,14 +178,14 @@ public class UserService(IdentityMapper mapper, IPasswordService passwordService
     /// </summary>
     public async Task<Response<PasswordRequirements>> SetUserPasswordAsync(SetPassword requestData)
     {
-        var claimsIdentity = tokenService.ValidateToken(requestData.Token, TokenType.User, out Microsoft.IdentityModel.Tokens.SecurityToken rawValidatedToken, requestData.Id.ToString());
+        var principal = tokenService.ValidateToken(requestData.Token, TokenType.User, out Microsoft.IdentityModel.Tokens.SecurityToken rawValidatedToken, requestData.Id.ToString());
 
         if (rawValidatedToken is not System.IdentityModel.Tokens.Jwt.JwtSecurityToken validatedToken)
         {
             throw new ValidationException("Invalid RefreshToken. Not a JwtSecurityToken");
         }
 
-        var nameId = claimsIdentity.FindFirst(ClaimTypes.NameIdentifier);
+        var nameId = principal.FindFirst(ClaimTypes.NameIdentifier);
 
         if (nameId == null)
         {

@@ -124,11 +124,11 @@ namespace MibeNex.Identity.Core.Services
                         t => t.Name));
                     for (var i = 0; i < prefillDBOptions.PermissionSetsCount; i++)
                     {
-                        var permissionTest = testPermissionSetsDataService.CreateTestItem(t => !permissionSetNames.Contains(t.Name));
-                        var permission = mapper.ToPermissionSetCreate(permissionTest);
-                        var permissionEntity = await managementService.PermissionSetService.AddAsync(permission);
-                        permissionSetNames.Add(permissionEntity.Name);
-                        permissionSets.Add(permissionEntity);
+                        var permissionSetTest = testPermissionSetsDataService.CreateTestItem(t => !permissionSetNames.Contains(t.Name));
+                        var permissionSetCreate = mapper.ToPermissionSetCreate(permissionSetTest);
+                        var permissionSetEntity = await managementService.PermissionSetService.AddAsync(permissionSetCreate);
+                        permissionSetNames.Add(permissionSetEntity.Name);
+                        permissionSets.Add(permissionSetEntity);
                     }
 
                     logger.LogInformation($"PrefillDB: {permissionSets.Count} PermissionSets are created");

@@ -31,8 +31,7 @@ namespace MibeNex.Identity.Core.Services
         {
             // The name is matched against Id because a setting's name is its key; the result is
             // null when no setting has that name.
-            var settingEntity = await Query(includes, false).Where(t => t.Id == name).FirstOrDefaultAsync();
-            return settingEntity;
+            return await Query(includes, false).Where(t => t.Id == name).FirstOrDefaultAsync();
         }
 
         /// <summary>
@@ -69,9 +68,9 @@ namespace MibeNex.Identity.Core.Services
             // Validation runs before mapping, so an empty or duplicate name throws
             // ValidationException and nothing reaches the repository.
             await ValidateAddAsync(create);
-            var userEntity = MapToEntity(create);
-            await _repo.AddAsync(userEntity);
-            return userEntity;
+            var entity = MapToEntity(create);
+            await _repo.AddAsync(entity);
+            return entity;
         }
 
         /// <summary>
@@ -88,9 +87,9 @@ namespace MibeNex.Identity.Core.Services
             await base.ValidateAddAsync(create);
             if (string.IsNullOrEmpty(create.Id))
                 throw new ValidationException("Name should not be empty");
-            var existingSystemSettingEntity =
+            var exists =
                 await Query().AnyAsync(t => t.Id == create.Id);
-            if (existingSystemSettingEntity)
+            if (exists)
                 throw new ValidationException(
                     $"Another SystemSetting with name {create.Id} already exists");
         }

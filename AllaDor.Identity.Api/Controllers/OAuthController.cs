@@ -7,6 +7,7 @@
  * logger. The remaining actions delegate to the permission profile and management services, list
  * external authentication schemes, and start a challenge against a chosen one.
  */
+using MibeNex.Identity.Services;
 using Alvezo.Permissions;
 using Asp.Versioning;
 using MibeNex.Identity.Api.Exceptions;
@@ -239,7 +240,7 @@ public class OAuthController : ControllerBase
 	/// Admin only endpoint
 	/// </summary>
 	[HttpGet("AdminOnly")]
-	[Authorize(Roles = "Administrator")]
+	[Authorize(Roles = ManagementConstants.AdministratorRole)]
 	public IActionResult Force()
 	{
 		return Ok("Hello world");
@@ -277,11 +278,9 @@ public class OAuthController : ControllerBase
 		// are never offered or accepted.
 		var schemeProvider = context.RequestServices.GetRequiredService<IAuthenticationSchemeProvider>();
 
-		var externalProviders = schemeProvider.GetAllSchemesAsync().Result
+		return schemeProvider.GetAllSchemesAsync().Result
 			.Where(scheme => !string.IsNullOrEmpty(scheme.DisplayName))
 			.ToArray();
-
-		return externalProviders;
 	}
 
 	[AllowAnonymous]
@@ -442,9 +441,9 @@ public class OAuthController : ControllerBase
 		// The user id comes from the NameIdentifier claim of the authenticated principal. A
 		// missing claim, or a value that is not a GUID, yields 401 without reaching the password
 		// service.
-		var claimsIdentity = User.FindFirst(ClaimTypes.NameIdentifier);
+		var userIdClaim = User.FindFirst(ClaimTypes.NameIdentifier);
 
-		if (claimsIdentity == null || !Guid.TryParse(claimsIdentity.Value, out var userId))
+		if (userIdClaim == null || !Guid.TryParse(userIdClaim.Value, out var userId))
 		{
 			return Unauthorized();
 		}

@@ -54,11 +54,10 @@ public class OpenIdDiscoveryController : ControllerBase
 	[SwaggerResponse(200, "Success", typeof(OpenIdConnectConfiguration))]
 	public IActionResult GetOpenIdConfiguration()
 	{
-		var request = HttpContext;
 		// The issuer is the request scheme, then ://, then the host including any port. Every URL
 		// in the document therefore reflects the request that fetched it; a request on port 5001
 		// yields an issuer ending in :5001.
-		var issuer = request.Request.Scheme + "://" + request.Request.Host.ToString();
+		var issuer = HttpContext.Request.Scheme + "://" + HttpContext.Request.Host.ToString();
 		// Only the token and authorize endpoints carry this version segment, because they are
 		// versioned OAuth controller actions. The certs and userinfo URLs target this controller's
 		// unversioned routes.

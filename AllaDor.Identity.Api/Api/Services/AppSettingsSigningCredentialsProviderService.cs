@@ -122,7 +122,6 @@ public class AppSettingsSigningCredentialsProviderService : ISigningCredentialsP
                 // hit in store order is taken, so a short Subject value can match more than one
                 // certificate.
                 certificate = store.Certificates
-                                       .Select(t => t)
                                        .Where(t => (findBy switch
                                        {
                                            // thumb print is a hash with the Sha1 algorithm and not configurable

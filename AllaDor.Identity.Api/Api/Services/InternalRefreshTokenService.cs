@@ -20,9 +20,9 @@ public class InternalRefreshTokenService(
         {
             using (var scope = provider.CreateScope())
             {
-                var _tokenAuthenticationService = scope.ServiceProvider.GetRequiredService<ITokenAuthenticationService>();
+                var tokenAuthenticationService = scope.ServiceProvider.GetRequiredService<ITokenAuthenticationService>();
 
-                var response = await _tokenAuthenticationService.AuthenticateAsync(refreshToken);
+                var response = await tokenAuthenticationService.AuthenticateAsync(refreshToken);
 
                 if (response == null)
                 {

@@ -6,6 +6,8 @@
  * logged as an error and yields an empty string.
  */
 
+using MibeNex.Identity.Services;
+
 using MibeNex.Identity.Core.Models;
 
 using MibeNex.Identity.Interfaces;
@@ -55,7 +57,7 @@ public class ServerDiscoveryService : IServerDiscovery
                 return string.Empty;
             }
 
-            var externalUrlSetting = await settingAPI.GetByIdAsync("AlvezoHubExternalAddress");
+            var externalUrlSetting = await settingAPI.GetByIdAsync(ManagementConstants.MibeNexExternalAddressKey);
 
             if (externalUrlSetting == null || string.IsNullOrEmpty(externalUrlSetting.Value))
             {

@@ -7,6 +7,7 @@
  * reports user info from an access token, and changes a user's own password after checking the
  * current one.
  */
+using MibeNex.Identity.Services;
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;
@@ -85,9 +86,7 @@ public class TokenAuthenticationService : ITokenAuthenticationService
             // Only role ids go into the tokens, not role names.
             var roles = (await _managementService.UserService.GetUserRolesAsync(user.Id)).Select(t => t.Id).ToList();
             // The request's client id becomes the audience of both tokens.
-            var response = await BuildTokenResponseAsync(user, roles, request.Scope, request.ClientId);
-
-            return response;
+            return await BuildTokenResponseAsync(user, roles, request.Scope, request.ClientId);
         }
         catch (AuthException)
         {
@@ -153,14 +152,13 @@ public class TokenAuthenticationService : ITokenAuthenticationService
 
         // Roles are reloaded from the store rather than copied from the old token's claims, so
         // role changes since the last issue show up in the new tokens.
-        var rolesFromPrincipal = (await _managementService.UserService.GetUserRolesAsync(user.Id)).Select(t => t.Id).ToList();
+        var roles = (await _managementService.UserService.GetUserRolesAsync(user.Id)).Select(t => t.Id).ToList();
         var scope = principal.FindFirst("scope")?.Value ?? "";
         // The old token's first audience becomes the new pair's audience, keeping it tied to the
         // same client. A token with no audience is rejected.
         var audience = jwt.Audiences.FirstOrDefault() ?? throw new ValidationException("Invalid RefreshToken. No Audiences");
 
-        var response = await BuildTokenResponseAsync(user, rolesFromPrincipal, scope, audience);
-        return response;
+        return await BuildTokenResponseAsync(user, roles, scope, audience);
     }
 
     /// <summary>
@@ -171,10 +169,10 @@ public class TokenAuthenticationService : ITokenAuthenticationService
     public async Task<string> RequestServiceSecretAsync(string audience)
     {
         var serviceTokenLease =
-            await _managementService.SystemSettingService.GetByIdAsync<int>("ServiceTokenLease",
+            await _managementService.SystemSettingService.GetByIdAsync<int>(ManagementConstants.ServiceTokenLeaseKey,
                 _options.Value.ServiceTokenLeaseTime);
         var issuer = await _serverDiscovery.GetServerUri();
-        return _tokenService.GenerateToken(Guid.Empty, "Service", Array.Empty<Guid>(), serviceTokenLease, issuer, audience, TokenType.Access);
+        return _tokenService.GenerateToken(Guid.Empty, ManagementConstants.ServiceName, Array.Empty<Guid>(), serviceTokenLease, issuer, audience, TokenType.Access);
     }
 
     /// <summary>
@@ -185,11 +183,11 @@ public class TokenAuthenticationService : ITokenAuthenticationService
     private async Task<TokenResponse> BuildTokenResponseAsync(UserEntity user, IEnumerable<Guid> roles, string scope, string audience)
     {
         var authTokenLeaseTime =
-            await _managementService.SystemSettingService.GetByIdAsync<int>("UserTokenLease",
+            await _managementService.SystemSettingService.GetByIdAsync<int>(ManagementConstants.UserTokenLeaseKey,
                 _options.Value.UserTokenLeaseTime);
 
         var refreshTokenLeaseTime =
-            await _managementService.SystemSettingService.GetByIdAsync<int>("UserRefreshTokenLease",
+            await _managementService.SystemSettingService.GetByIdAsync<int>(ManagementConstants.UserRefreshTokenLeaseKey,
                 _options.Value.UserRefreshTokenLeaseTime);
 
         var issuer = await _serverDiscovery.GetServerUri();
@@ -240,11 +238,10 @@ public class TokenAuthenticationService : ITokenAuthenticationService
         // Role lists distinct role names across all the user's groups, comma-separated. Groups
         // holding Admin and Reader, and Reader again, give "Admin,Reader". A user with no groups
         // gets an empty string.
-        var userInfo = new AuthUserInfo() {
+        return new AuthUserInfo() {
             User = user.Email!,
             Role = string.Join(',',user.Groups.SelectMany(t=>t.Roles).Select(t=>t.Name).Distinct().ToList())
         }; 
-        return userInfo;
     }
     /// <summary>
     /// Records a refresh token as used so it can never be used to obtain new Access Tokens
@@ -328,7 +325,6 @@ public class TokenAuthenticationService : ITokenAuthenticationService
             throw new AuthException(AuthErrorCode.InvalidPassword);
         }
 
-        var result = await _managementService.UserService.SetUserPasswordAsync(user, newPassword);
-        return result;
+        return await _managementService.UserService.SetUserPasswordAsync(user, newPassword);
     }
 }
